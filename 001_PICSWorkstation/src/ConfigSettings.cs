@@ -431,7 +431,7 @@ namespace PICSWorkstation
         /// AppSettings returns null for a missing key, and it serves the cached section until
         /// RefreshSection is called.
         /// </summary>
-        static string ReadSetting(string key)
+        internal static string ReadSetting(string key)
         {
             return ConfigurationManager.AppSettings[key];
         }
@@ -441,7 +441,7 @@ namespace PICSWorkstation
         /// rewrites it several times. The process needs write access to the folder that holds the
         /// config file.
         /// </summary>
-        static void WriteSetting(string key, string value)
+        internal static void WriteSetting(string key, string value)
         {
 
             // load config document for current assembly

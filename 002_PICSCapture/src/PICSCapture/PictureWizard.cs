@@ -21,6 +21,7 @@ using System.IO;
 using System.Reflection;
 using System.Drawing.Imaging;
 using PICSCapture.Helper;
+using PICSWorkstation;
 
 
 namespace PICSCapture
