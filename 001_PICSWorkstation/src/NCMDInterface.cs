@@ -577,7 +577,7 @@ namespace PICSWorkstation
             catch (Exception x)
             {
                 strErr = x.Message + " (" + x.Source + ")";
-                Auditor.logMessage("Error in NCMDInterface.GetNumberOfCards for " + sEntryName + ": " + strErr, EnumAuditLogType.ERROR, EnumAuditLogSeverity.MEDIUM, EnumAuditLogCategory.NCMD);
+                Auditor.logMessage("Error in NCMDInterface.GetCardHistory for " + sEntryName + ": " + strErr, EnumAuditLogType.ERROR, EnumAuditLogSeverity.MEDIUM, EnumAuditLogCategory.NCMD);
                 return histList;
             }
             if (SearchResults.Length == 0)
@@ -633,7 +633,7 @@ namespace PICSWorkstation
                 reIssueList.Clear();
                 // Only the location value is escaped; the status letter Z is a fixed part of the
                 // filter.
-                sEntryName = "(&((dvancmdCardPrintReleaseStatus=Z)(dvancmdCardLocationNumber=" + EscapeLdapValue(sLocationNumber) + ")))";
+                sEntryName = "(&(dvancmdCardPrintReleaseStatus=Z)(dvancmdCardLocationNumber=" + EscapeLdapValue(sLocationNumber) + "))";
                 SearchResults = sc.doADsearchViaLdapQuery("CN=Cards", sEntryName,
                      "dvancmdCardVetICN,cn", ADS_SCOPE.ADS_SCOPE_SUBTREE);
                 if (SearchResults.Length == 0)
@@ -657,7 +657,7 @@ namespace PICSWorkstation
             catch (Exception x)
             {
                 strErr = x.Message + " (" + x.Source + ")";
-                Auditor.logMessage("Error in NCMDInterface.CheckForPendingRequests for " + sEntryName + ": " + strErr, EnumAuditLogType.ERROR, EnumAuditLogSeverity.MEDIUM, EnumAuditLogCategory.NCMD);
+                Auditor.logMessage("Error in NCMDInterface.CheckForReissuedCards for " + sEntryName + ": " + strErr, EnumAuditLogType.ERROR, EnumAuditLogSeverity.MEDIUM, EnumAuditLogCategory.NCMD);
             }
             return reIssueList;
         }
@@ -793,7 +793,7 @@ namespace PICSWorkstation
             //Count the valid data items based on the Data Button Array
             int arrSize = 0;
             // Sizes the arrays: the switch lets through only the slots written below and skips all
-            // others with continue, and a listed slot counts when its trimmed text is non-empty.
+            // others with continue, and a listed slot counts when its text is non-empty.
             // With only slots 1, 10 and 22 filled, arrSize is 3. NumberOfCardValues bounds this
             // count, while the fill code below checks every listed slot regardless.
             for (i = 0; i < NumberOfCardValues; i++)
@@ -879,7 +879,7 @@ namespace PICSWorkstation
                     default:
                         continue;
                 }
-                if (CardValues[i].Trim() != "")
+                if (CardValues[i] != "")
                     arrSize += 1;
             }
 
@@ -1537,7 +1537,7 @@ namespace PICSWorkstation
                 catch (Exception x)
                 {
                     ErrorMsg = x.Message + " (" + x.Source + ")";
-                    Auditor.logMessage("Error in NCMDInterface.GetCurrentCardStatus: " + ErrorMsg, EnumAuditLogType.ERROR, EnumAuditLogSeverity.HIGH, EnumAuditLogCategory.NCMD);
+                    Auditor.logMessage("Error in NCMDInterface.GenerateTrackingID: " + ErrorMsg, EnumAuditLogType.ERROR, EnumAuditLogSeverity.HIGH, EnumAuditLogCategory.NCMD);
                     return "MAX;" + ConfigSettings.LocationNumber + ConfigSettings.DUZ + DateTime.Now.ToString("yyyyMMddHHmmss");
                 }
             }
