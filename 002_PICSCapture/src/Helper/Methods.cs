@@ -8,7 +8,7 @@
 using System;
 using System.Drawing;
 
-namespace Helper
+namespace PICSCapture.Helper
 {
     //The following structures are customized to natively handle the
     //DIB format. HDIBs will be used for grabbing, managing memory and

@@ -651,7 +651,7 @@ namespace PICSCapture
         /// Loads the file and scales it to fit 640 wide (landscape) or 480 tall (portrait or
         /// square), keeping the aspect ratio with integer division. Example: 1600x1200 becomes 640
         /// x 1200*640/1600 = 640x480; 1200x1600 becomes 1200*480/1600 = 360 x 480; 1000x1000
-        /// becomes 480x480.
+        /// becomes 480x480. Like camera images, the result gets the 300 dpi of the saved file.
         /// </summary>
         private DialogResult GetImageFromFile()
         {
@@ -674,6 +674,7 @@ namespace PICSCapture
                         pbCapturedImage.Image.Width * 480 / pbCapturedImage.Image.Height,
                         480);
                 }
+                ((Bitmap)pbCapturedImage.Image).SetResolution(XDpi, YDpi);
             }
 
             return result;
