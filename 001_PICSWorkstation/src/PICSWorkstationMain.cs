@@ -419,7 +419,7 @@ namespace PICSWorkstation
                 if (step == 2)
                     r.PatientDataError |= 1;
                 else
-                    r.CardDataError |= 1 << (step - 1);
+                    r.CardDataError |= 1L << (step - 1);
                 PICSDatabase.UpdateRequestStatus(r.RequestID, RequestStatus.Queued, r.LastAttemptDate, r.PatientDataError, r.CardDataError, r.AttemptCount, r.LastAttemptByUserNT, ref err);
                 SubmitRequest.SetListViewText(row, 3, x.Message);
                 SubmitRequest.SetListViewColor(row, 2, Color.Red);
