@@ -243,9 +243,11 @@ public class PICSDatabaseTests
         object patientId = Sql("SELECT PatientDataID FROM Request WHERE RequestID = " + id);
         object cardId = Sql("SELECT CardDataID FROM Request WHERE RequestID = " + id);
 
-        // As the program sets it at start; Mono's GetFiles needs the archive folder's native path.
+        // As the main window sets and makes them at start: Mono's CreateDirectory and GetFiles
+        // need the archive folder's native path.
         ConfigSettings.PicturePath = ConfigSettings.ReadSetting("PicturePath");
         string archive = Path.Combine(ConfigSettings.PicturePath, "Deleted Transactions");
+        Directory.CreateDirectory(archive);
         Assert.True(PICSDatabase.SaveDeletedPatientInfoAndPicture(id));
         string[] saved = Directory.GetFiles(archive, "*" + r.CardData[23] + "*" + id + "*");
         Assert.Equal(2, saved.Length);
