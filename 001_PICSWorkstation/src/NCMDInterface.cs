@@ -93,17 +93,18 @@ namespace PICSWorkstation
         }
 
         /// <summary>
-        /// Looks up the COM class by ProgID and creates the object every other method uses. If the
-        /// ProgID is not registered, GetTypeFromProgID returns null and CreateInstance then throws,
-        /// which lands in the catch: the message and its source go into ErrorMsg and the audit log
-        /// at HIGH severity, false is returned, and sc keeps its earlier value because the
-        /// assignment never happens.
+        /// Looks up the COM class by ProgID and creates the object every other method uses; Mono
+        /// cannot activate COM by ProgID, so there the SmartCard class of the DVANCMD assembly
+        /// beside the exe is created. If the ProgID is not registered, GetTypeFromProgID returns
+        /// null and CreateInstance then throws, which lands in the catch: the message and its
+        /// source go into ErrorMsg and the audit log at HIGH severity, false is returned, and sc
+        /// keeps its earlier value because the assignment never happens.
         /// </summary>
         public bool InitNCMDInterface(ref string ErrorMsg)
         {
             try
             {
-                Type t = Type.GetTypeFromProgID("DVANCMD.SmartCard");
+                Type t = Type.GetType("Mono.Runtime") == null ? Type.GetTypeFromProgID("DVANCMD.SmartCard") : typeof(SmartCard);
                 sc = (SmartCard)Activator.CreateInstance(t);
 
             }

@@ -1,7 +1,9 @@
 /*
  * Stands in for the NCMD card directory: the COM server DVANCMD.SmartCard and the ActiveDs search
- * scope enum. Entries live in memory for the life of the process, shared by every SmartCard, keyed
- * by "CN=name,leaf path,root path", so each root path is a directory of its own and nothing works
+ * scope enum. Entries are kept in an XML file, the one the environment variable DVANCMD_DIRECTORY
+ * names, else DVANCMD.directory in the current folder: each new SmartCard reads it and each write
+ * saves it, and in between every SmartCard of the process shares them. They are keyed by
+ * "CN=name,leaf path,root path", so each root path is a directory of its own and nothing works
  * before rootPath is set. An entry holds its cn and attributes by name; property codes 200-218 are
  * the patient's dvancmdVet names and 400-426 the card's dvancmdCard names. Code 209, the picture,
  * is a file: a write stores the bytes at the given path, a read writes them to the given path.
@@ -12,9 +14,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 
 namespace ActiveDs
 {
@@ -49,8 +53,21 @@ namespace DVANCMD
             "dvancmdCardClientVersion" };
         private static readonly Regex Item = new Regex(@"^([A-Za-z][A-Za-z0-9-]*)=((?:[^()*\\]|\\[0-9A-Fa-f]{2})*)(\*?)$");
 
-        private static Dictionary<string, Dictionary<string, string>> entries =
-            new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        private static Dictionary<string, Dictionary<string, string>> entries;
+
+        public SmartCard()
+        {
+            entries = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+            if (File.Exists(StoreFile))
+                foreach (XElement entry in XElement.Load(StoreFile).Elements())
+                    entries[entry.Attribute("dn").Value] = entry.Attributes().Where(a => a.Name != "dn")
+                        .ToDictionary(a => a.Name.LocalName, a => a.Value, StringComparer.OrdinalIgnoreCase);
+        }
+
+        private static string StoreFile
+        {
+            get { return Environment.GetEnvironmentVariable("DVANCMD_DIRECTORY") ?? "DVANCMD.directory"; }
+        }
 
         public string rootPath { get; set; }
         public string username { get; set; }
@@ -215,6 +232,8 @@ namespace DVANCMD
                 entry[Name(code, firstCode, names)] = code == 209 ? Convert.ToBase64String(File.ReadAllBytes(value)) : value;
             }
             entries[dn] = entry;
+            new XElement("directory", entries.Select(e => new XElement("entry", new XAttribute("dn", e.Key),
+                e.Value.Select(a => new XAttribute(a.Key, a.Value))))).Save(StoreFile);
         }
 
         private string Create(string leafPath, string entryName)

@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using DVANCMD;
 using PICSWorkstation;
 using Xunit;
 using ADS_SCOPE = ActiveDs.__MIDL___MIDL_itf_ads_0000_0021;
@@ -139,61 +138,53 @@ public class MainWindowTests
     public void SubmitOne_WritesPatientAndCard_KeepsAPendingCard_AndACardWriteFailureLeavesTheRequestPending() => Answering(() =>
     {
         PICSWorkstationMain window = Started();
-        SmartCard before = NCMDInterface.sc;
-        NCMDInterface.sc = new SmartCard { rootPath = "LDAP://localhost/DC=mainwindowtests" };
-        try
+        Assert.True(NCMDInterface.GetSingleton().ConnectedStatus);
+        Request ok = Queued(window, "123456789");
+        Request bad = Queued(window, "987654321");
+        // A StatusChangeDate that WriteCardData cannot turn into a date.
+        bad.CardData[10] = "not a date";
+        Request again = Queued(window, "123456789");
+
+        SubmitRequest.requestList = new ArrayList { ok, bad, again };
+        using (SubmitRequest dialog = new SubmitRequest())
         {
-            Request ok = Queued(window, "123456789");
-            Request bad = Queued(window, "987654321");
-            // A StatusChangeDate that WriteCardData cannot turn into a date.
-            bad.CardData[10] = "not a date";
-            Request again = Queued(window, "123456789");
+            dialog.Show();
+            ListView rows = dialog.Controls.OfType<ListView>().Single();
+            Assert.True(window.SubmitOne(ok, 0), rows.Items[0].SubItems[3].Text);
+            Assert.Equal(4, SubmitRequest.ProgBarValue);
+            Assert.Equal("Submitted", rows.Items[0].SubItems[2].Text);
+            Assert.Equal("", rows.Items[0].SubItems[3].Text);
 
-            SubmitRequest.requestList = new ArrayList { ok, bad, again };
-            using (SubmitRequest dialog = new SubmitRequest())
-            {
-                dialog.Show();
-                ListView rows = dialog.Controls.OfType<ListView>().Single();
-                Assert.True(window.SubmitOne(ok, 0), rows.Items[0].SubItems[3].Text);
-                Assert.Equal(4, SubmitRequest.ProgBarValue);
-                Assert.Equal("Submitted", rows.Items[0].SubItems[2].Text);
-                Assert.Equal("", rows.Items[0].SubItems[3].Text);
+            Assert.False(window.SubmitOne(bad, 1));
+            Assert.Equal(2, SubmitRequest.ProgBarValue);
+            Assert.Equal("Queued", rows.Items[1].SubItems[2].Text);
+            Assert.NotEqual("", rows.Items[1].SubItems[3].Text);
+            Assert.Equal(Color.Red, rows.Items[1].ForeColor);
 
-                Assert.False(window.SubmitOne(bad, 1));
-                Assert.Equal(2, SubmitRequest.ProgBarValue);
-                Assert.Equal("Queued", rows.Items[1].SubItems[2].Text);
-                Assert.NotEqual("", rows.Items[1].SubItems[3].Text);
-                Assert.Equal(Color.Red, rows.Items[1].ForeColor);
-
-                // The card just written is pending; closing the question keeps it and drops this one.
-                Assert.False(window.SubmitOne(again, 2));
-                Boxes("Card Already Pending");
-                Assert.Equal("Deleted", rows.Items[2].SubItems[2].Text);
-            }
-            Assert.Equal((int)EnumRequestStatus.Deleted, Stored(again.RequestID).Status);
-
-            Request sent = Stored(ok.RequestID);
-            Assert.Equal((int)EnumRequestStatus.Submitted, sent.Status);
-            Assert.Equal(1, sent.AttemptCount);
-            Assert.Equal("123456789-PUBLIC-1^P^", NCMDInterface.sc.doADsearchViaLdapQuery("CN=Cards",
-                "cn=123456789-PUBLIC-*", "cn,dvancmdCardPrintReleaseStatus", ADS_SCOPE.ADS_SCOPE_SUBTREE));
-
-            // The patient was written; the card step failed and is marked in the card error mask.
-            Request failed = Stored(bad.RequestID);
-            Assert.Equal((int)EnumRequestStatus.Pending, failed.Status);
-            Assert.Equal(1, failed.AttemptCount);
-            Assert.Equal(0, failed.PatientDataError);
-            Assert.Equal(4, failed.CardDataError);
-            Assert.Equal("987654321-DOE^", NCMDInterface.sc.doADsearchViaLdapQuery("CN=Veterans",
-                "cn=987654321-DOE", "cn", ADS_SCOPE.ADS_SCOPE_SUBTREE));
-            Assert.Equal("", NCMDInterface.sc.doADsearchViaLdapQuery("CN=Cards",
-                "cn=987654321-DOE-*", "cn", ADS_SCOPE.ADS_SCOPE_SUBTREE));
-            string err = "";
-            Assert.True(PICSDatabase.DeleteRequest(bad.RequestID, ref err));
+            // The card just written is pending; closing the question keeps it and drops this one.
+            Assert.False(window.SubmitOne(again, 2));
+            Boxes("Card Already Pending");
+            Assert.Equal("Deleted", rows.Items[2].SubItems[2].Text);
         }
-        finally
-        {
-            NCMDInterface.sc = before;
-        }
+        Assert.Equal((int)EnumRequestStatus.Deleted, Stored(again.RequestID).Status);
+
+        Request sent = Stored(ok.RequestID);
+        Assert.Equal((int)EnumRequestStatus.Submitted, sent.Status);
+        Assert.Equal(1, sent.AttemptCount);
+        Assert.Equal("123456789-PUBLIC-1^P^", NCMDInterface.sc.doADsearchViaLdapQuery("CN=Cards",
+            "cn=123456789-PUBLIC-*", "cn,dvancmdCardPrintReleaseStatus", ADS_SCOPE.ADS_SCOPE_SUBTREE));
+
+        // The patient was written; the card step failed and is marked in the card error mask.
+        Request failed = Stored(bad.RequestID);
+        Assert.Equal((int)EnumRequestStatus.Pending, failed.Status);
+        Assert.Equal(1, failed.AttemptCount);
+        Assert.Equal(0, failed.PatientDataError);
+        Assert.Equal(4, failed.CardDataError);
+        Assert.Equal("987654321-DOE^", NCMDInterface.sc.doADsearchViaLdapQuery("CN=Veterans",
+            "cn=987654321-DOE", "cn", ADS_SCOPE.ADS_SCOPE_SUBTREE));
+        Assert.Equal("", NCMDInterface.sc.doADsearchViaLdapQuery("CN=Cards",
+            "cn=987654321-DOE-*", "cn", ADS_SCOPE.ADS_SCOPE_SUBTREE));
+        string err = "";
+        Assert.True(PICSDatabase.DeleteRequest(bad.RequestID, ref err));
     });
 }

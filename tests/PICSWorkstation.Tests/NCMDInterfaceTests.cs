@@ -1,6 +1,7 @@
 /*
- * Runs each NCMDInterface job against the DVANCMD stand-in put into NCMDInterface.sc, as COM would.
- * The stand-in's directory lasts for the process, so every test names its own patients. Audit rows
+ * Runs each NCMDInterface job against the DVANCMD stand-in that InitNCMDInterface creates. The
+ * stand-in's directory file lasts for the test run (tests/run gives it a fresh one), so every test
+ * names its own patients. Audit rows
  * are counted through PICSDatabase.GetAuditLog when the database answers; message boxes are
  * answered by a timer that ticks inside their modal loop.
  */
@@ -25,7 +26,7 @@ public class NCMDInterfaceTests
     {
         if (!databaseDown && !PICSDatabase.IsConnected())
             databaseDown = !PICSDatabase.OpenDatabase("", ref err);
-        NCMDInterface.sc = new SmartCard();
+        Assert.True(ncmd.InitNCMDInterface(ref err), err);
         ncmd.SetTestMode(false);
         ncmd.SetupCMD(true);
     }
@@ -126,12 +127,14 @@ public class NCMDInterfaceTests
     }
 
     [Fact]
-    public void WithoutComObject_InitFailsAndSetupThrows_BothAudited()
+    public void InitNCMDInterface_CreatesTheSmartCard_WhichReadsWhatAnEarlierStartWrote()
     {
-        NCMDInterface.sc = null;
-        Audited("Error in NCMDInterface.InitNCMDInterface", "ERROR", "HIGH", () => Assert.False(ncmd.InitNCMDInterface(ref err)));
-        Assert.NotEqual("", err);
-        Audited("NCMDInterface.SetupCMD failed", "ERROR", "HIGH", () => Assert.Throws<NullReferenceException>(() => ncmd.SetupCMD(true)));
+        string id = NewCard(NewName(), "P");
+        SmartCard earlier = NCMDInterface.sc;
+        Assert.True(ncmd.InitNCMDInterface(ref err), err);
+        Assert.NotSame(earlier, NCMDInterface.sc);
+        Assert.True(ncmd.SetupCMD(true));
+        Assert.Equal("P", Status(id)[20]);
     }
 
     [Fact]
