@@ -25,7 +25,11 @@ public class NCMDInterfaceTests
     public NCMDInterfaceTests()
     {
         if (!databaseDown && !PICSDatabase.IsConnected())
+        {
+            if (!PICSDatabase.CheckForDatabase())
+                PICSDatabase.BuildInitialDatabase();
             databaseDown = !PICSDatabase.OpenDatabase("", ref err);
+        }
         Assert.True(ncmd.InitNCMDInterface(ref err), err);
         ncmd.SetTestMode(false);
         ncmd.SetupCMD(true);
