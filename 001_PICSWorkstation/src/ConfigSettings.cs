@@ -550,8 +550,9 @@ namespace PICSWorkstation
             }
             else
             {
-                // The stored Server value is converted to a string and returned as it is.
-                serverName = ((RegistryKey)softwareVista).GetValue("Server").ToString();
+                // The stored Server value is converted to a string and returned as it is; a missing
+                // value gives an empty string.
+                serverName = Convert.ToString(((RegistryKey)softwareVista).GetValue("Server"));
             }
 
             // The opened key is closed only when it was actually opened, which releases its

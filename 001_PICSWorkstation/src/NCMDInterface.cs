@@ -669,7 +669,7 @@ namespace PICSWorkstation
         /// card whose status is none of C, S, A or M counts as pending, and the user either
         /// replaces it (OK sets hasPendingRequest and returns true) or keeps it (Cancel returns
         /// false). With no match in either search it returns true and leaves hasPendingRequest
-        /// unchanged.
+        /// unchanged; a failed search is rethrown after it is audited.
         /// </summary>
         public bool CheckForPendingRequests(string patientName, string leafPath, ref bool hasPendingRequest)
         {
@@ -693,14 +693,14 @@ namespace PICSWorkstation
             }
             catch (Exception x)
             {
-                // A failed first search is only audited; SearchResults keeps its initial empty
-                // string, so no blocking card is found and the second search still runs.
+                // A failed first search is audited and passed on to the caller, since a card that
+                // is printing could not be ruled out.
                 strErr = x.Message + " (" + x.Source + ")";
                 Auditor.logMessage("Error in NCMDInterface.CheckForPendingRequests for " + sEntryName + ": " + strErr, EnumAuditLogType.ERROR, EnumAuditLogSeverity.MEDIUM, EnumAuditLogCategory.NCMD);
+                throw;
             }
             iCnt = 0;
-            // Counts '^'-terminated cn values; by the end SearchResults is empty, which the second
-            // search's catch relies on because it does not reset the variable.
+            // Counts '^'-terminated cn values; by the end SearchResults is empty.
             while (SearchResults.Length > 0)
             {
                 posHat = SearchResults.IndexOf('^');
@@ -733,9 +733,8 @@ namespace PICSWorkstation
             }
             catch (Exception x)
             {
-                // A failed second search shows an error box and is audited, then falls through
-                // with the empty SearchResults left by the first loop, so the method returns true
-                // as if nothing were pending.
+                // A failed second search shows an error box, is audited and is passed on to the
+                // caller, since a pending card could not be ruled out.
                 Utility.ShowAlwaysOnTopMessage("sc.doADsearchViaLdapQuery Error: " + x.Message,
                     "Already Processing Request",
                     MessageBoxButtons.OK,
@@ -743,6 +742,7 @@ namespace PICSWorkstation
                     MessageBoxDefaultButton.Button1);
                 strErr = x.Message + " (" + x.Source + ")";
                 Auditor.logMessage("Error in sc.doADsearchViaLdapQuery for " + sEntryName + ": " + strErr, EnumAuditLogType.ERROR, EnumAuditLogSeverity.MEDIUM, EnumAuditLogCategory.NCMD);
+                throw;
             }
             iCnt = 0;
             while (SearchResults.Length > 0)
@@ -796,7 +796,7 @@ namespace PICSWorkstation
             // Sizes the arrays: the switch lets through only the slots written below and skips all
             // others with continue, and a listed slot counts when its text is non-empty.
             // With only slots 1, 10 and 22 filled, arrSize is 3. NumberOfCardValues bounds this
-            // count, while the fill code below checks every listed slot regardless.
+            // count and the fill code below alike.
             for (i = 0; i < NumberOfCardValues; i++)
             {
                 switch (i)
@@ -895,7 +895,7 @@ namespace PICSWorkstation
             // are dense: with slots 1 and 10 filled, code 400 lands at index 0 and 409 at index 1.
             // Slot 12 goes to code 420, the code DeactivateCard, ReissueCard and ResetCard use for
             // the release-status letter.
-            if (CardValues[1] != "")
+            if (NumberOfCardValues > 1 && CardValues[1] != "")
             {
                 propIndex = 400;	//LegalName
                 objProperties.SetValue(propIndex, j);
@@ -903,63 +903,63 @@ namespace PICSWorkstation
                 j = j + 1;
 
             }
-            if (CardValues[2] != "")
+            if (NumberOfCardValues > 2 && CardValues[2] != "")
             {
                 propIndex = 401;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[2], j);
                 j = j + 1;
             }
-            if (CardValues[3] != "")
+            if (NumberOfCardValues > 3 && CardValues[3] != "")
             {
                 propIndex = 402;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[3], j);
                 j = j + 1;
             }
-            if (CardValues[4] != "")
+            if (NumberOfCardValues > 4 && CardValues[4] != "")
             {
                 propIndex = 403;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[4], j);
                 j = j + 1;
             }
-            if (CardValues[5] != "")
+            if (NumberOfCardValues > 5 && CardValues[5] != "")
             {
                 propIndex = 404;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[5], j);
                 j = j + 1;
             }
-            if (CardValues[6] != "")
+            if (NumberOfCardValues > 6 && CardValues[6] != "")
             {
                 propIndex = 405;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[6], j);
                 j = j + 1;
             }
-            if (CardValues[7] != "")
+            if (NumberOfCardValues > 7 && CardValues[7] != "")
             {
                 propIndex = 406;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[7], j);
                 j = j + 1;
             }
-            if (CardValues[8] != "")
+            if (NumberOfCardValues > 8 && CardValues[8] != "")
             {
                 propIndex = 407;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[8], j);
                 j = j + 1;
             }
-            if (CardValues[9] != "")
+            if (NumberOfCardValues > 9 && CardValues[9] != "")
             {
                 propIndex = 408;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[9], j);
                 j = j + 1;
             }
-            if (CardValues[10] != "")
+            if (NumberOfCardValues > 10 && CardValues[10] != "")
             {
                 string DOB = CardValues[10];
                 propIndex = 409;
@@ -990,21 +990,21 @@ namespace PICSWorkstation
                 }
                 j = j + 1;
             }
-            if (CardValues[11] != "")
+            if (NumberOfCardValues > 11 && CardValues[11] != "")
             {
                 propIndex = 410;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[11], j);
                 j = j + 1;
             }
-            if (CardValues[12] != "")
+            if (NumberOfCardValues > 12 && CardValues[12] != "")
             {
                 propIndex = 420;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[12], j);
                 j = j + 1;
             }
-            if (CardValues[13] != "")
+            if (NumberOfCardValues > 13 && CardValues[13] != "")
             {
                 propIndex = 411;
                 objProperties.SetValue(propIndex, j);
@@ -1031,42 +1031,42 @@ namespace PICSWorkstation
                 }
                 j = j + 1;
             }
-            if (CardValues[22] != "")
+            if (NumberOfCardValues > 22 && CardValues[22] != "")
             {
                 propIndex = 421;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[22], j);
                 j = j + 1;
             }
-            if (CardValues[25] != "")
+            if (NumberOfCardValues > 25 && CardValues[25] != "")
             {
                 propIndex = 422;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[25], j);
                 j = j + 1;
             }
-            if (CardValues[26] != "")
+            if (NumberOfCardValues > 26 && CardValues[26] != "")
             {
                 propIndex = 423;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[26], j);
                 j = j + 1;
             }
-            if (CardValues[27] != "")
+            if (NumberOfCardValues > 27 && CardValues[27] != "")
             {
                 propIndex = 424;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[27], j);
                 j = j + 1;
             }
-            if (CardValues[28] != "")
+            if (NumberOfCardValues > 28 && CardValues[28] != "")
             {
                 propIndex = 425;
                 objProperties.SetValue(propIndex, j);
                 objValues.SetValue(CardValues[28], j);
                 j = j + 1;
             }
-            if (CardValues[29] != "")
+            if (NumberOfCardValues > 29 && CardValues[29] != "")
             {
                 propIndex = 426;
                 objProperties.SetValue(propIndex, j);
@@ -1088,10 +1088,9 @@ namespace PICSWorkstation
             catch (Exception x)
             {
                 int ErrorCode;
-                // The caught exception is read as a COMException to put its HRESULT into ErrorMsg;
-                // the audit message names CardID, which for a new card already holds the generated
-                // name.
-                ErrorCode = ((COMException)x).ErrorCode;
+                // The exception's HRESULT, a COMException's ErrorCode, goes into ErrorMsg; the audit
+                // message names CardID, which for a new card already holds the generated name.
+                ErrorCode = x.HResult;
                 ErrorMsg = "Card Data Error - " + ErrorCode + ": " + x.Message;
                 Auditor.logMessage("Error in NCMDInterface.WriteCardData for " + CardID + ": " +  
                     ErrorMsg, EnumAuditLogType.ERROR, EnumAuditLogSeverity.MEDIUM, EnumAuditLogCategory.NCMD);
@@ -1309,7 +1308,7 @@ namespace PICSWorkstation
                     // -2147219478, or exactly -2147016657, set isExisting and log one message; any
                     // other code also logs a "Network Error" message and clears connectedStatus.
                     // Both paths return false.
-                    ErrorCode = ((COMException)x).ErrorCode;
+                    ErrorCode = x.HResult;
                     if ((ErrorCode >= -2147219483 && ErrorCode <= -2147219478) || ErrorCode == -2147016657)
                     {
                         isExisting = true;
@@ -1341,7 +1340,7 @@ namespace PICSWorkstation
                 {
                     // A failed update is audited at HIGH severity and returns false;
                     // connectedStatus is left as it was.
-                    int ErrorCode = ((COMException)x).ErrorCode;
+                    int ErrorCode = x.HResult;
                     ErrorMsg = x.Message + " - Patient Data Error";
                     Auditor.logMessage("Error in sc.UpdatePatientObject for " + _entryName + ": " + 
                         ErrorMsg, EnumAuditLogType.ERROR, EnumAuditLogSeverity.HIGH, EnumAuditLogCategory.NCMD);

@@ -239,8 +239,8 @@ namespace PICSWorkstation
         /// against master with the credentials from GetSecurityInfoSA, then reconnects to the new
         /// database. There it creates the PICSUser login if missing, maps it to a database user,
         /// grants permissions and adds it to the reader and writer roles. Only
-        /// ConnectionFailureException is caught; other exceptions propagate to the caller,
-        /// including a missing script file or an SMO failure.
+        /// ConnectionFailureException is caught, and returns false; other exceptions propagate to
+        /// the caller, including a missing script file or an SMO failure.
         /// </summary>
         public static bool BuildInitialDatabase()
         {
@@ -251,7 +251,9 @@ namespace PICSWorkstation
             FileInfo file = new FileInfo(@".\PICSWorkstation_Build.sql");
             // The script is read whole from the process's current directory. A missing file throws
             // before any connection is made.
-            string qryBuildDB = file.OpenText().ReadToEnd();
+            string qryBuildDB;
+            using (StreamReader reader = file.OpenText())
+                qryBuildDB = reader.ReadToEnd();
 
             /***************************************************/
 
@@ -357,8 +359,13 @@ namespace PICSWorkstation
             catch (ConnectionFailureException ex)
             {
                 // The message shows both the exception message and its inner exception. It is
-                // reported in a topmost box rather than through the return value.
+                // reported in a topmost box, and false tells the caller the database was not built.
                 Utility.ShowAlwaysOnTopMessage("Error in database build: " + ex.Message + ": " + ex.InnerException, "", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+                return false;
+            }
+            finally
+            {
+                s.ConnectionContext.Disconnect();
             }
             
             
@@ -1032,8 +1039,9 @@ namespace PICSWorkstation
         /// Archives a request before deletion. It reads the request with GetRequest, writes the
         /// PatientData and CardData arrays as pipe-separated single lines into two text files, then
         /// copies the photo at PatientData[10] into the archive folder and deletes the original.
-        /// All files go into ConfigSettings.DeletedTransactionPath. Nothing is written when
-        /// GetRequest reports failure, and exceptions from file operations propagate to the caller.
+        /// All files go into ConfigSettings.DeletedTransactionPath. Nothing is written and false is
+        /// returned when GetRequest reports failure, and exceptions from file operations propagate
+        /// to the caller.
         /// </summary>
         public static bool SaveDeletedPatientInfoAndPicture(int ReqID)
         {
@@ -1135,7 +1143,7 @@ namespace PICSWorkstation
 
             }
 
-            return true;
+            return Status;
         }
 
         // Returns a list of the requests with the given status
@@ -1199,7 +1207,7 @@ namespace PICSWorkstation
         /// <summary>
         /// Loads one request by ID into the caller's Request object, using the same join as
         /// GetRequests. A missing ID, or a query error swallowed by CustomQuery, leaves TheRequest
-        /// as it was and still returns true.
+        /// as it was and returns false.
         /// </summary>
         public static bool GetRequest(int RequestID, Request TheRequest, ref string ErrorMsg)
         {
@@ -1223,6 +1231,8 @@ namespace PICSWorkstation
 
                     PackRequestData(TheRequest, Row);
                 }
+                else
+                    RetStatus = false;
 
             }
             catch (Exception e)
@@ -1707,7 +1717,9 @@ namespace PICSWorkstation
             bool Status = true;
 
             FileInfo file = new FileInfo(strScriptName);
-            string qryBuildDB = file.OpenText().ReadToEnd();
+            string qryBuildDB;
+            using (StreamReader reader = file.OpenText())
+                qryBuildDB = reader.ReadToEnd();
 
             string PICSUsername;
             string PICSPassword;
@@ -1725,14 +1737,16 @@ namespace PICSWorkstation
             try
             {
                 s.ConnectionContext.ExecuteNonQuery(qryBuildDB);
-                // The disconnect is reached only when the script succeeds.
-                s.ConnectionContext.Disconnect();
             }
             catch (Exception e)
             {
                 strErrorMsg = e.Message + " (" + e.Source + ")";
 
                 Status = false;
+            }
+            finally
+            {
+                s.ConnectionContext.Disconnect();
             }
 
             return Status;

@@ -99,8 +99,8 @@ namespace PICSWorkstation
             {
                 if (IsTrue(ConfigSettings.ApplicationFirstRun) || !IsTrue(ConfigSettings.DatabaseIsInstalled))
                 {
-                    if (!PICSDatabase.CheckForDatabase())
-                        PICSDatabase.BuildInitialDatabase();
+                    if (!PICSDatabase.CheckForDatabase() && !PICSDatabase.BuildInitialDatabase())
+                        throw new Exception("The database was not built.");
                     ConfigSettings.DatabaseIsInstalled = "true";
                     ConfigSettings.ApplicationFirstRun = "false";
                 }

@@ -33,8 +33,8 @@ namespace PICSWorkstation
 		private ArrayList myRequests;
 
 		/// <summary>
-		/// Designer container released in Dispose; InitializeComponent here never assigns it, so
-		/// Dispose's null check matters.
+		/// Container released in Dispose; InitializeComponent here never assigns it, only a built
+		/// list view's image list does, so Dispose's null check matters.
 		/// </summary>
 		private System.ComponentModel.IContainer components;
 
@@ -591,9 +591,9 @@ namespace PICSWorkstation
                         // DateTime.Parse follows the current culture, so the same stored text can
                         // parse on one workstation and fail on another.
                         DateTime wsrd = DateTime.Parse(request.CardData[13]);
-                        // The value is reformatted rather than shown as stored; hh is the 12-hour
-                        // clock, so a time of 14:07:09 becomes 020709 at the end of the string.
-                        worksationReqDate = wsrd.ToString("yyyyMMddhhmmss");
+                        // The value is reformatted rather than shown as stored; HH is the 24-hour
+                        // clock, so a time of 14:07:09 becomes 140709 at the end of the string.
+                        worksationReqDate = wsrd.ToString("yyyyMMddHHmmss");
                     }
                     catch
                     {
@@ -665,7 +665,7 @@ namespace PICSWorkstation
                     // VetDFN
                     err = request.CardData[22].Length == 0 ? "Invalid data: " + request.CardData[22] : "";
                     // VetDFN passes only when it has at least one character; its message column
-                    // does show the error text, unlike the similar rows that follow.
+                    // shows the error text, like the similar rows that follow.
                     ListViewItem item50;
                     if (string.IsNullOrEmpty(err))
                         item50 = new ListViewItem("VetDFN", 0);
@@ -685,10 +685,7 @@ namespace PICSWorkstation
                     else
                         item51 = new ListViewItem("NameOfCard", 1);
                     item51.SubItems.Add(request.CardData[23]);
-                    // For NameOfCard, VISN, IssuerNT, POW, Purple Heart and ClientVersion the
-                    // computed err only picks the icon; the Format Violation cell is always left
-                    // empty.
-                    item51.SubItems.Add("");
+                    item51.SubItems.Add(err);
 					
                     // Card_ICN
                     err = Utility.CharacterRangeOK(request.CardData[24], 1, 12);
@@ -713,7 +710,7 @@ namespace PICSWorkstation
                     else
                         item53 = new ListViewItem("VISN", 1);
                     item53.SubItems.Add(request.CardData[25]);
-                    item53.SubItems.Add("");
+                    item53.SubItems.Add(err);
 					
                     // IssuerNT
                     err = string.IsNullOrEmpty(request.CardData[26]) ? "Invalid data: " + request.CardData[26] : "";
@@ -726,7 +723,7 @@ namespace PICSWorkstation
                         item54 = new ListViewItem("IssuerNT", 1);
                     item54.Checked = true;
                     item54.SubItems.Add(request.CardData[26]);
-                    item54.SubItems.Add("");
+                    item54.SubItems.Add(err);
 					
                     // POW
                     switch (request.CardData[27])
@@ -749,7 +746,7 @@ namespace PICSWorkstation
                     else
                         item55 = new ListViewItem("POW", 1);
                     item55.SubItems.Add(request.CardData[27]);
-                    item55.SubItems.Add("");
+                    item55.SubItems.Add(err);
 					
                     // purple heart
                     switch (request.CardData[28])
@@ -770,7 +767,7 @@ namespace PICSWorkstation
                     else
                         item56 = new ListViewItem("Purple Heart", 1);
                     item56.SubItems.Add(request.CardData[28]);
-                    item56.SubItems.Add("");
+                    item56.SubItems.Add(err);
 					
                     // ClientVersion
                     err = request.CardData[29].Length == 0 ? "Invalid data: " + request.CardData[29] : "";
@@ -780,7 +777,7 @@ namespace PICSWorkstation
                     else
                         item57 = new ListViewItem("ClientVersion", 1);
                     item57.SubItems.Add(request.CardData[29]);
-                    item57.SubItems.Add("");
+                    item57.SubItems.Add(err);
 
                     // Add the columns to the ColumnHeader object.
                     firstListView.Columns.Add("Element", 100, HorizontalAlignment.Left);
@@ -793,12 +790,13 @@ namespace PICSWorkstation
                     firstListView.Items.AddRange(new ListViewItem[] { item0, item1, item2, item3, item4, item5, item6, item7, item8, item9,
 																	  item10, item11, item12, item13, item14, item15, item16, item17, item18, item19,
 																	  item20, item21, item22, item23, item24, item25, item26, item27, item28, item29,
-																	  item30, item31, item32, item33, item34, item35, item36, item38, item39,
+																	  item30, item31, item32, item33, item34, item35, item36, item37, item38, item39,
 																	  item40, item41, item42, item43, item44, item45, item46, item47,
 																	  item48, item49, item50, item51, item52, item53, item54, item55, item56, item57 });
 					
-                    // Images
-                    ImageList imageList = new ImageList();
+                    // Images; the image list goes into components, which Dispose releases.
+                    components = new System.ComponentModel.Container();
+                    ImageList imageList = new ImageList(components);
                     // Images are added in a fixed order that defines the indices: this first one
                     // becomes index 0, the check mark every passing row asks for.
                     imageList.Images.Add(Image.FromStream(this.GetType().Assembly.GetManifestResourceStream("PICSWorkstation.Resources.checkmark.bmp")));
@@ -826,7 +824,7 @@ namespace PICSWorkstation
 			if( disposing )
 			{
 				// Guards against components never having been created, which is the case here
-				// since InitializeComponent does not assign it.
+				// when no list view was built.
 				if (components != null) 
 				{
 					components.Dispose();

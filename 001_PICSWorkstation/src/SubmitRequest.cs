@@ -167,6 +167,7 @@ namespace PICSWorkstation
                         status = "Submitted";
                         break;
                     default:
+                        status = "";
                         break;
 
                 }

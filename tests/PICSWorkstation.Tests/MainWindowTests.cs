@@ -135,6 +135,20 @@ public class MainWindowTests
     });
 
     [Fact]
+    public void Details_ListEachFieldOfTheQueuedRequest() => Answering(() =>
+    {
+        PICSWorkstationMain window = Started();
+        Request r = Queued(window, "555443333");
+        using (RequestDetails details = new RequestDetails(window.Queue.IndexOf(r), window.Queue))
+        {
+            details.Show();
+            ListView rows = details.Controls.OfType<ListView>().Single();
+            Assert.Contains(rows.Items.Cast<ListViewItem>(), i => i.Text == "ExpirationDate" && i.SubItems[1].Text == r.CardData[9]);
+        }
+        Assert.True(window.DeleteRequest(window.Queue.IndexOf(r)));
+    });
+
+    [Fact]
     public void SubmitOne_WritesPatientAndCard_KeepsAPendingCard_AndACardWriteFailureLeavesTheRequestPending() => Answering(() =>
     {
         PICSWorkstationMain window = Started();

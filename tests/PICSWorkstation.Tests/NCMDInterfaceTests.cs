@@ -88,7 +88,7 @@ public class NCMDInterfaceTests
     /// <summary>
     /// Runs job, pressing answer on the message box it shows; returns the box's caption, or null.
     /// </summary>
-    static string Answer(DialogResult answer, Action job)
+    internal static string Answer(DialogResult answer, Action job)
     {
         string caption = null;
         using (Timer timer = new Timer())
@@ -245,6 +245,11 @@ public class NCMDInterfaceTests
         string[] status = Status(id);
         Assert.Equal(new[] { "SPRINGFIELD VAMC", "A", "Reissued" }, new[] { status[0], status[20], status[22] });
 
+        // Only the first NumberOfCardValues slots are sent: slot 22 stays as it was.
+        reissue[22] = "9999";
+        Assert.True(ncmd.WriteCardData(reissue, 14, ref id, ref pending, ref err, true), err);
+        Assert.Equal("4321", Status(id)[3]);
+
         string missing = NewName() + "-1";
         Audited("Error in NCMDInterface.WriteCardData for " + missing, "ERROR", "MEDIUM",
             () => Assert.False(ncmd.WriteCardData(reissue, 30, ref missing, ref pending, ref err, true)));
@@ -306,16 +311,15 @@ public class NCMDInterfaceTests
     }
 
     [Fact]
-    public void CheckForPendingRequests_FailedSearchesLetTheRequestThrough()
+    public void CheckForPendingRequests_AFailedSearchIsPassedOn()
     {
         bool replace = false;
         string name = NewName();
         NewCard(name, "S");
         NCMDInterface.sc.rootPath = "";
         Audited("Error in NCMDInterface.CheckForPendingRequests for (&(cn=" + name, "ERROR", "MEDIUM",
-            () => Audited("Error in sc.doADsearchViaLdapQuery for (&(cn=" + name, "ERROR", "MEDIUM",
-                () => Assert.Equal("Already Processing Request",
-                    Answer(DialogResult.OK, () => Assert.True(ncmd.CheckForPendingRequests(name, "CN=Cards", ref replace))))));
+            () => Assert.Null(Answer(DialogResult.OK,
+                () => Assert.ThrowsAny<Exception>(() => ncmd.CheckForPendingRequests(name, "CN=Cards", ref replace)))));
     }
 
     [Fact]

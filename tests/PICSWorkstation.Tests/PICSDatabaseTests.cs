@@ -183,10 +183,14 @@ public class PICSDatabaseTests
         foreach (int i in Enumerable.Range(0, 30).Except(new[] { 9, 10, 13, 14, 16, 19 }))
             Assert.Equal(r.CardData[i], back.CardData[i]);
 
-        // Pending requests come oldest first; a missing ID leaves the request untouched.
+        // Pending requests come oldest first; a missing ID is reported and leaves the request
+        // untouched.
         int[] pending = Listed(EnumRequestStatus.Pending).Cast<Request>().Select(q => q.RequestID).ToArray();
         Assert.True(Array.IndexOf(pending, olderId) < Array.IndexOf(pending, id) && Array.IndexOf(pending, olderId) >= 0);
-        Assert.Equal(-1, Stored(int.MaxValue).RequestID);
+        Request missing = new Request();
+        string err = "";
+        Assert.False(PICSDatabase.GetRequest(int.MaxValue, missing, ref err));
+        Assert.Equal(-1, missing.RequestID);
     }
 
     [Fact]
@@ -248,6 +252,7 @@ public class PICSDatabaseTests
         ConfigSettings.PicturePath = ConfigSettings.ReadSetting("PicturePath");
         string archive = Path.Combine(ConfigSettings.PicturePath, "Deleted Transactions");
         Directory.CreateDirectory(archive);
+        Assert.False(PICSDatabase.SaveDeletedPatientInfoAndPicture(-1));
         Assert.True(PICSDatabase.SaveDeletedPatientInfoAndPicture(id));
         string[] saved = Directory.GetFiles(archive, "*" + r.CardData[23] + "*" + id + "*");
         Assert.Equal(2, saved.Length);
