@@ -304,6 +304,11 @@ uint32_t CDEnumDevicePropertyReset(uint32_t h, uint32_t option, uint32_t *phEnum
     return sourceOk(h) ? enumReset(ENUM_PROPERTY, phEnum) : cdINVALID_HANDLE;
 }
 
+uint32_t CDEnumDevicePropertyRelease(uint32_t hEnum)
+{
+    return hEnum == 0x10 + ENUM_PROPERTY ? cdOK : cdINVALID_HANDLE;
+}
+
 uint32_t CDGetDevicePropertyData(uint32_t h, uint32_t id, uint32_t *size, void *buf, uint32_t option)
 {
     const char *model = "Canon PowerShot";
@@ -454,6 +459,11 @@ uint32_t CDEnumFlashSettingNext(uint32_t hEnum, uint16_t *mode)
         return cdENUM_NA;
     *mode = flashModes[i];
     return cdOK;
+}
+
+uint32_t CDEnumFlashSettingRelease(uint32_t hEnum)
+{
+    return hEnum == 0x10 + ENUM_FLASH ? cdOK : cdINVALID_HANDLE;
 }
 
 /* A compensation of 0xFF leaves the flash compensation as it is; the camera has none other. */

@@ -67,6 +67,10 @@ public class PICSCaptureTests
             Assert.Same(photo, Field<System.Windows.Forms.PictureBox>(w, "pbCroppedImage").Image);
 
             captured.Selection = new Rectangle(400, 100, 200, 200);
+            // A save that fails keeps the wizard on the crop step.
+            w.PicturePath = Path.Combine(path + ".missing", "photo.jpg");
+            Assert.NotNull(NCMDInterfaceTests.Answer(System.Windows.Forms.DialogResult.OK, () => Assert.False((bool)crop.Invoke(w, null))));
+            w.PicturePath = path;
             Assert.True((bool)crop.Invoke(w, null));
         }
         try
@@ -83,6 +87,26 @@ public class PICSCaptureTests
         finally
         {
             File.Delete(path);
+        }
+    }
+
+    static void Mouse(PictureEditBox box, string handler, int x, int y)
+    {
+        typeof(System.Windows.Forms.Control).GetMethod(handler, Private).Invoke(box,
+            new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, x, y, 0) });
+    }
+
+    [Fact]
+    public void MovingTheSelection_StopsAtTheImageEdges()
+    {
+        using (PictureEditBox box = new PictureEditBox { Size = new Size(200, 200), SizeMode = System.Windows.Forms.PictureBoxSizeMode.Normal })
+        {
+            box.Image = new Bitmap(200, 200);
+            box.Selection = new Rectangle(50, 50, 40, 40);
+            Mouse(box, "OnMouseDown", 60, 60);
+            Mouse(box, "OnMouseMove", 0, 0);
+            Mouse(box, "OnMouseUp", 0, 0);
+            Assert.Equal(new Rectangle(0, 0, 40, 40), box.Selection);
         }
     }
 

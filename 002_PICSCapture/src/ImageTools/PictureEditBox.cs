@@ -263,6 +263,7 @@ namespace ImageTools
 			// matches the source.
 			Bitmap bitmap = new Bitmap(img);
             Bitmap newBmp = bitmap.Clone(cropArea, bitmap.PixelFormat);
+            bitmap.Dispose();
             newBmp.SetResolution(img.HorizontalResolution, img.VerticalResolution);
             return newBmp;
 		}
@@ -744,7 +745,7 @@ namespace ImageTools
             int xdist = (end.X - start.X);
             int ydist = (end.Y - start.Y);
             if (_selection.Left  + xdist < this.ImageBounds.Left)
-                xdist = _selection.Left - this.ImageBounds.Left;
+                xdist = this.ImageBounds.Left - _selection.Left;
 
             // Limits the step so the right edge stops at the image edge; for example, with the
             // selection's right edge at 180, the bounds' right edge at 200 and a step of 30, the
@@ -755,7 +756,7 @@ namespace ImageTools
                 xdist = imgRect.Right - _selection.Right;
             }
             if (_selection.Top + ydist < this.ImageBounds.Top)
-                ydist = _selection.Top - this.ImageBounds.Top;
+                ydist = this.ImageBounds.Top - _selection.Top;
 
             if (_selection.Bottom + ydist > this.ImageBounds.Bottom)
                 ydist = this.ImageBounds.Bottom - _selection.Bottom;
@@ -836,7 +837,7 @@ namespace ImageTools
         }
         /// <summary>
         /// Shows the new rectangle only through the whole-control invalidation in ClearSelection,
-        /// which is skipped while tracking.
+        /// which is skipped while tracking or moving.
         /// </summary>
         public void SetSelection(System.Drawing.Rectangle rec)
         {
@@ -845,13 +846,13 @@ namespace ImageTools
         }
 
         /// <summary>
-        /// Skipped during a new drag, where the reversible frames drawn directly on screen are what
-        /// show the selection.
+        /// Skipped during a new drag or a move, where the reversible frames drawn directly on
+        /// screen are what show the selection.
         /// </summary>
         public void ClearSelection()
         {
             _selection = new Rectangle();
-            if (!_selectionInProgress)
+            if (!_selectionInProgress && !_selectionMoveInProgress)
                 this.Invalidate(true);
         }
         #endregion

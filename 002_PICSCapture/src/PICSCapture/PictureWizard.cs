@@ -306,6 +306,8 @@ namespace PICSCapture
                     // Entering the crop step discards any earlier crop so the preview cannot show
                     // a stale result.
                     pbCroppedImage.Image = null;
+                    if (croppingRectPen != null)
+                        croppingRectPen.Dispose();
                     croppingRectPen = new Pen(Color.Black, 3);
                     croppingRectPen.DashStyle = DashStyle.Dash;
 
@@ -373,7 +375,7 @@ namespace PICSCapture
         /// Returns false without saving when there is no non-empty selection, which keeps the
         /// wizard on the crop step and puts the whole image in the preview. The selection is held
         /// to a 1:1 ratio by the designer settings, so a crop is square. Errors while saving are
-        /// shown in a message box.
+        /// shown in a message box and return false.
         /// </summary>
         private bool GetCroppedImage()
         {
@@ -406,11 +408,13 @@ namespace PICSCapture
                 scaledBitmap.SetResolution(XDpi, YDpi);
 
                 scaledBitmap.Save(PicturePath, myImageCodecInfo, myEncoderParameters);
+                scaledBitmap.Dispose();
                 
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                return false;
             }
 
 
@@ -659,7 +663,8 @@ namespace PICSCapture
 
             if (result == System.Windows.Forms.DialogResult.OK)
             {
-                pbCapturedImage.Image = new Bitmap(ofdOpenImageFile.FileName);
+                Bitmap loaded = new Bitmap(ofdOpenImageFile.FileName);
+                pbCapturedImage.Image = loaded;
                 if (pbCapturedImage.Image.Width > pbCapturedImage.Image.Height)
                 {
                     pbCapturedImage.Image = Methods.ResizeBitmap(
@@ -674,6 +679,8 @@ namespace PICSCapture
                         pbCapturedImage.Image.Width * 480 / pbCapturedImage.Image.Height,
                         480);
                 }
+                // The resized copy is independent of the file, so the file is released.
+                loaded.Dispose();
                 ((Bitmap)pbCapturedImage.Image).SetResolution(XDpi, YDpi);
             }
 

@@ -125,7 +125,7 @@ namespace PICSCapture
         /// first.
         /// </summary>
         bool m_isOpened = false;
-        delegate void UpdateUIHandler(IntPtr buffer, UInt32 size);
+        delegate void UpdateUIHandler(byte[] frame, UInt32 size);
         /// <summary>
         /// Zoom position range reported by the SDK; zero means zoom is unavailable, which
         /// GetCapability and GetCurrentZoom both rely on.
@@ -644,6 +644,7 @@ namespace PICSCapture
                 m_cameraTypeEOS = cameraName.Contains(@"EOS");
 
                 Marshal.FreeHGlobal(pBuf);
+                CDEnumDevicePropertyRelease(hEnum);
 
                 // Release control is entered once here, and it is left again by Stop, by a failed
                 // Start and by the failure just below.
@@ -766,6 +767,8 @@ namespace PICSCapture
                     CDCloseSource(m_sourceHandle);
                 }
                 CDFinishSDK();
+                m_sourceHandle = 0;
+                m_isOpened = false;
                 m_disableViewfinder = false;
             }
         }
@@ -778,12 +781,13 @@ namespace PICSCapture
             if (m_isOpened)
             {
                 m_disableViewfinder = true;
+                UInt16 previousZoomValue = m_currentZoomValue;
                 m_currentZoomValue = (UInt16)(zoomPercent * (UInt16)m_maxZoomValue / 100);
                 if (CDSetZoomPos(
                         m_sourceHandle,
                         m_currentZoomValue) != 0)
                 {
-
+                    m_currentZoomValue = previousZoomValue;
                 }
                 m_disableViewfinder = false;
             }
@@ -797,6 +801,7 @@ namespace PICSCapture
             if (m_isOpened)
             {
                 m_disableViewfinder = true;
+                UInt16 previousZoomValue = m_currentZoomValue;
                 // The sum is compared in long arithmetic. With a maximum of 40, a step of 8 and a
                 // current position of 36, the sum 44 is not below 40, so the position clamps to
                 // 40.
@@ -812,7 +817,7 @@ namespace PICSCapture
                         m_sourceHandle,
                         m_currentZoomValue) != 0)
                 {
-
+                    m_currentZoomValue = previousZoomValue;
                 }
                 m_disableViewfinder = false;
             }
@@ -826,6 +831,7 @@ namespace PICSCapture
             if (m_isOpened)
             {
                 m_disableViewfinder = true;
+                UInt16 previousZoomValue = m_currentZoomValue;
                 // Clamps at zero because the position is unsigned: a current position of 8 with a
                 // step of 8 fails the strict test and becomes 0, the same result subtraction would
                 // give.
@@ -841,7 +847,7 @@ namespace PICSCapture
                         m_sourceHandle,
                         m_currentZoomValue) != 0)
                 {
-
+                    m_currentZoomValue = previousZoomValue;
                 }
                 m_disableViewfinder = false;
             }
@@ -916,6 +922,7 @@ namespace PICSCapture
                         retval.Add(fmString);
                     }
                 }
+                CDEnumFlashSettingRelease(enumHandle);
                 m_disableViewfinder = false;
             }
             else
@@ -1126,6 +1133,7 @@ namespace PICSCapture
                 {
                     position = cdREL_VAL_CONTRAST_HIGH;
                 }
+                UInt16 previousContrast = m_currentContrast;
                 m_currentContrast = contrastPercent;
                 if (m_currentContrast > 100)
                     m_currentContrast = 100;
@@ -1135,11 +1143,12 @@ namespace PICSCapture
                 // the call.
                 IntPtr buffer = Marshal.AllocHGlobal(1);
                 Marshal.WriteByte(buffer, position);
-                CDSetRelCamSettingData(
+                if (CDSetRelCamSettingData(
                     m_sourceHandle,
                     cdREL_SET_CONTRAST,
                     1,
-                    buffer);
+                    buffer) != 0)
+                    m_currentContrast = previousContrast;
                 Marshal.FreeHGlobal(buffer);
                 m_disableViewfinder = false;
             }
@@ -1204,16 +1213,18 @@ namespace PICSCapture
         }
         /// <summary>
         /// Runs on the picture box's thread through BeginInvoke. It reads the bitmap headers at the
-        /// start of the frame buffer and builds a 24-bit image over the pixel data at bfOffBits,
+        /// start of the frame copy and builds a 24-bit image from the pixel data at bfOffBits,
         /// with a stride of width times bit count over 8, so a 320-pixel, 24-bit frame uses 960
         /// bytes per row.
         /// </summary>
-        private void UpdateUI(IntPtr buffer, UInt32 size)
+        private void UpdateUI(byte[] frame, UInt32 size)
         {
             if (!m_disableViewfinder)
             {
                 Helper.BITMAPFILEHEADER bfh = new PICSCapture.Helper.BITMAPFILEHEADER();
                 Helper.BITMAPINFOHEADER bih = new PICSCapture.Helper.BITMAPINFOHEADER();
+                GCHandle pinned = GCHandle.Alloc(frame, GCHandleType.Pinned);
+                IntPtr buffer = pinned.AddrOfPinnedObject();
                 try
                 {
 
@@ -1222,7 +1233,9 @@ namespace PICSCapture
                     // old frame is disposed once the new one is assigned.
                     using (m_picture.Image)
                     {
-                        m_picture.Image = new Bitmap(bih.biWidth, bih.biHeight, bih.biWidth * bih.biBitCount / 8, PixelFormat.Format24bppRgb, Helper.Methods.GetBitmapData(buffer, bfh.bfOffBits));
+                        // new Bitmap(Image) copies the pixels, so the frame copy is unpinned after.
+                        using (Bitmap view = new Bitmap(bih.biWidth, bih.biHeight, bih.biWidth * bih.biBitCount / 8, PixelFormat.Format24bppRgb, Helper.Methods.GetBitmapData(buffer, bfh.bfOffBits)))
+                            m_picture.Image = new Bitmap(view);
                         // Rotate180FlipX is equivalent to a vertical flip, so the rows of the
                         // frame are displayed in reverse order.
                         m_picture.Image.RotateFlip(RotateFlipType.Rotate180FlipX);
@@ -1231,6 +1244,10 @@ namespace PICSCapture
                 }
                 catch (Exception)
                 {
+                }
+                finally
+                {
+                    pinned.Free();
                 }
             }
         }
@@ -1371,7 +1388,10 @@ namespace PICSCapture
         {
                 UpdateUIHandler updateUI = new UpdateUIHandler(UpdateUI);
                 object[] args;
-                args = new object[2] { pictureData, size };
+                // The SDK's frame buffer is valid only during this call, so UpdateUI gets a copy.
+                byte[] frame = new byte[size];
+                Marshal.Copy(pictureData, frame, 0, (int)size);
+                args = new object[2] { frame, size };
                 if (m_picture != null)
                 {
                     m_picture.BeginInvoke(updateUI, args);
@@ -1385,10 +1405,16 @@ namespace PICSCapture
         /// </summary>
         private void ThrowCameraException(string errorMessage)
         {
+            if (m_progressDlg != null)
+            {
+                m_progressDlg.Dispose();
+                m_progressDlg = null;
+            }
             if (m_sourceHandle != 0)
             {
                 CDUnlockUI(m_sourceHandle);
                 CDCloseSource(m_sourceHandle);
+                m_sourceHandle = 0;
             }
             throw new Exception(errorMessage);
         }

@@ -96,8 +96,8 @@ namespace PICSCapture
             public int VideoHeight;
             public short BitsPerPixel;
             /// <summary>
-            /// Bytes per row, computed as width times bytes per pixel; for example, 640 × (24 / 8)
-            /// = 1920.
+            /// Bytes per row of the grabber's RGB24 frames, width times three padded to four bytes;
+            /// for example, 640 × 3 = 1920.
             /// </summary>
             public int Stride;
 
@@ -355,9 +355,9 @@ namespace PICSCapture
             Click();
             
             // GDI+ wraps m_ipBuffer without copying it, so this Bitmap is only usable until the
-            // next Click or Dispose frees that buffer; the row stride is 640 times bytes per
-            // pixel, for example 1920 at 24 bits.
-            Bitmap bmp = new Bitmap(640, 480, (640) * (m_cameraInfo.BitsPerPixel/8),System.Drawing.Imaging.PixelFormat.Format24bppRgb, m_ipBuffer);
+            // next Click or Dispose frees that buffer; its size and row stride are those of the
+            // RGB24 frames, for example 640x480 with a stride of 1920.
+            Bitmap bmp = new Bitmap(m_cameraInfo.VideoWidth, m_cameraInfo.VideoHeight, m_cameraInfo.Stride,System.Drawing.Imaging.PixelFormat.Format24bppRgb, m_ipBuffer);
             // The grabber delivers rows bottom-up, and a 180° rotation followed by a horizontal
             // flip amounts to a vertical flip that puts the image upright.
             bmp.RotateFlip(RotateFlipType.Rotate180FlipX);
@@ -442,8 +442,9 @@ namespace PICSCapture
             }
             catch
             {
-                // On failure the buffer is freed and zeroed so that a later Dispose does not free
-                // it a second time.
+                // On failure no frame is wanted any more, and the buffer is freed and zeroed so
+                // that a later Dispose does not free it a second time.
+                m_WantOne = false;
                 Marshal.FreeCoTaskMem(m_ipBuffer);
                 m_ipBuffer = IntPtr.Zero;
                 throw;
@@ -792,9 +793,10 @@ namespace PICSCapture
             camInfo.VideoWidth = v.BmiHeader.Width;
             camInfo.VideoHeight = v.BmiHeader.Height;
             camInfo.BitsPerPixel = v.BmiHeader.BitCount;
-            // Click allocates Math.Abs(Stride) × VideoHeight bytes from this value; for 640×480 at
-            // 24 bits that is 1920 × 480 = 921600.
-            camInfo.Stride = camInfo.VideoWidth * (v.BmiHeader.BitCount / 8);
+            // Click allocates Math.Abs(Stride) × VideoHeight bytes from this value. The grabber
+            // delivers RGB24 whatever the pin's depth, in rows padded to four bytes; for 640×480
+            // that is 1920 × 480 = 921600.
+            camInfo.Stride = (camInfo.VideoWidth * 3 + 3) & ~3;
             
             camInfo.SupportsBrightness=false;
             camInfo.SupportsContrast=false;
@@ -1020,9 +1022,8 @@ namespace PICSCapture
             // the dialog.
             DsError.ThrowExceptionForHR(hr);
 
-            // Release COM objects
+            // Free the page list; propPages is m_deviceFilter itself, which stays in use
             Marshal.FreeCoTaskMem(caGUID.pElems);
-            Marshal.ReleaseComObject(propPages);
 
             // Free the graph object
             if (filterInfo.pGraph != null)
@@ -1049,7 +1050,7 @@ namespace PICSCapture
             {
                 m_WantOne = false;
                 // Copies lBufferSize bytes, for example 921600 for 640×480 RGB24, which is the
-                // size Click allocates when the format matches.
+                // size Click allocates.
                 CopyMemory(m_ipBuffer, pBuffer, lBufferSize);
                 m_PictureReady.Set();
             }
