@@ -6,38 +6,38 @@ namespace PICSWorkstation
     public enum PIMSData
     {
         // <RESULT>^code^transaction id
-        CODE_MSG_LINE = 0,
-        TRANSACTION_ID_LINE = 1,
+        RESULT_CODE = 0,
+        RESULT_TRANSACTION_ID = 1,
         // <MSG>^message
-        MSG_LINE1 = 0,
+        MSG_TEXT = 0,
         // <NAME>^full name^SSN^date of birth
-        FULL_NAME_LINE_FIRST = 0,
-        FULL_NAME_LINE_MIDDLE = 1,
-        FULL_NAME_LINE_LAST = 2,
+        NAME_FULL_NAME = 0,
+        NAME_SSN = 1,
+        NAME_DATE_OF_BIRTH = 2,
         // <NAME1>^family^given^middle^suffix^prefix
-        LAST_NAME_LINE = 0,
-        PRFIX_LINE = 1,
-        SUFIX_LINE = 2,
-        DEGREE_LINE = 3,
-        PSEUDONYM_LINE = 4,
+        NAME1_FAMILY = 0,
+        NAME1_GIVEN = 1,
+        NAME1_MIDDLE = 2,
+        NAME1_SUFFIX = 3,
+        NAME1_PREFIX = 4,
         // <TYPE>^service connected^POW^purple heart
-        MILITARY_STATUS_LINE = 0,
-        SERVICE_CONNECTED_LINE = 1,
-        TYPE_REMARK_LINE = 2,
+        TYPE_SERVICE_CONNECTED = 0,
+        TYPE_POW = 1,
+        TYPE_PURPLE_HEART = 2,
         // <PATAS>^street 1^street 2^street 3
-        ON_SERVER_LINE = 0,
-        ON_SITE_LINE = 1,
-        OFF_SITE_LINE = 2,
+        PATAS_STREET1 = 0,
+        PATAS_STREET2 = 1,
+        PATAS_STREET3 = 2,
         // <PATAZ>^city^state^zip
-        INTERNAL_ID_LINE = 0,
-        EXTERNAL_ID_LINE = 1,
-        EXTERNAL_ID_TYPE_LINE = 2,
+        PATAZ_CITY = 0,
+        PATAZ_STATE = 1,
+        PATAZ_ZIP = 2,
         // <MPI>^ICN^DFN
-        MPI_LINE1 = 0,
-        MPI_LINE2 = 1,
+        MPI_ICN = 0,
+        MPI_DFN = 1,
         // <SITE>^location^location number^VISN
-        SITE_LINE1 = 0,
-        SITE_LINE2 = 1,
-        SITE_LINE3 = 2
+        SITE_LOCATION = 0,
+        SITE_LOCATION_NUMBER = 1,
+        SITE_VISN = 2
     }
 }

@@ -31,27 +31,27 @@ namespace PICSWorkstation
         /// </summary>
         private enum PatientField
         {
-            CODE_SOURCE = 0,
-            INFO_FULL_NAME = 1,
-            NAME_PSEUDONYM = 2,
-            NAME_PREFIX = 3,
-            NAME_SUFFIX = 4,
-            NAME_LAST2 = 5,
-            NAME_MIDDLE = 6,
-            NAME_DEGREE = 7,
-            NAME_LAST1 = 8,
-            INFO_MEDICALID = 9,
-            CODE_SERVER = 10,
-            EXT_ID_INTERNAL = 11,
-            EXT_ID_EXTERNAL = 12,
-            VISTA_LOCAL_PTR = 13,
-            PATH_ONSERVER = 14,
-            PATH_ONSITE = 15,
-            PATH_OFFSITE = 16,
-            EXT_ID_TYPE = 17,
-            INFO_TYPE = 18,
-            NAME_FIRST = 19,
-            INFO_TRACKID = 20
+            LeafPath = 0,
+            NameOfPatient = 1,
+            NamePrefix = 2,
+            GivenName = 3,
+            MiddleName = 4,
+            FamilyName = 5,
+            SSN = 6,
+            NameSuffix = 7,
+            DateOfBirth = 8,
+            ICN = 9,
+            PicturePath = 10,
+            City = 11,
+            State = 12,
+            Email = 13,
+            Address1 = 14,
+            Address2 = 15,
+            Address3 = 16,
+            Zip = 17,
+            ServiceConnect = 18,
+            Full_Name = 19,
+            ImageTrackingID = 20
         }
 
         /// <summary>
@@ -60,36 +60,36 @@ namespace PICSWorkstation
         /// </summary>
         private enum CardField
         {
-            CODE_SOURCE = 0,
-            PIMS_CID = 1,
-            LASTPIMS_SITE = 2,
-            CODE_COMPUTER = 3,
-            CODE_VISTA = 4,
-            DATA_SOURCE = 5,
-            CODE_CARDPTR = 6,
-            CODE_XMLPATH = 7,
-            CODE_TIUIEN = 8,
-            CODE_USERDUZ = 9,
-            DATE_CODEDATE = 10,
-            CODE_CAPTUREBOX = 11,
-            PMIS_CODE = 12,
-            DATE_STUDYDATE = 13,
-            TIU_SECONDREVIEW = 14,
-            TIU_EXTERNAL = 15,
-            TIU_PATIENTQUEUE = 16,
-            TIU_HOSPITALCARD = 17,
-            TIU_BOXNUMBER = 18,
-            TIU_VISITVAS = 19,
-            DATE_VISITDATE = 20,
-            CODE_NOTEIEN = 21,
-            PIMS_MPICHECKSUM = 22,
-            LASTPIMS_LASTFIRST = 23,
-            LASTPIMS_MPICODE = 24,
-            PIMS_SITENAME = 25,
-            SYS_MDWSUSRNT = 26,
-            PIMS_TYPE_SC = 27,
-            PIMS_TYPE_REMARK = 28,
-            SYS_MDWSVERS = 29
+            LeafPath = 0,
+            Location = 1,
+            LocationNumber = 2,
+            Station = 3,
+            IssuerVistA = 4,
+            Card_Status = 5,
+            Version = 6,
+            Type = 7,
+            Manufacturer = 8,
+            ExpirationDate = 9,
+            StatusChangeDate = 10,
+            StatusChangeBy = 11,
+            PrintReleaseStatus = 12,
+            WorkstationRequestDate = 13,
+            RequestFileDate = 14,
+            RequestFilename = 15,
+            AckReceiptDate = 16,
+            AckFilename = 17,
+            AcceptRejectCode = 18,
+            CompletedDate = 19,
+            CompletedFilename = 20,
+            TransmitAttempts = 21,
+            VetDFN = 22,
+            NameOfCard = 23,
+            Card_ICN = 24,
+            VISN = 25,
+            IssuerNT = 26,
+            POW = 27,
+            PurpleHeart = 28,
+            ClientVersion = 29
         }
 
         public int RequestID;
@@ -234,7 +234,7 @@ namespace PICSWorkstation
         /// Card counterpart of addPatientData: it writes only when the index is in range and
         /// otherwise does nothing.
         /// </summary>
-        public void cardData(string cardData, int index)
+        public void addCardData(string cardData, int index)
         {
 
             if (index >= 0 && index < CardData.Length)
@@ -267,9 +267,9 @@ namespace PICSWorkstation
         public bool ParsePIMS(List<string> pimsData)
         {
 
-            CardData[(int)CardField.PMIS_CODE] = getPIMSDataField("<RESULT>", (int)PIMSData.CODE_MSG_LINE, pimsData);
-            getPIMSDataField("<RESULT>", (int)PIMSData.TRANSACTION_ID_LINE, pimsData);
-            pimsMsg = getPIMSDataField("<MSG>", (int)PIMSData.MSG_LINE1, pimsData);
+            CardData[(int)CardField.PrintReleaseStatus] = getPIMSDataField("<RESULT>", (int)PIMSData.RESULT_CODE, pimsData);
+            getPIMSDataField("<RESULT>", (int)PIMSData.RESULT_TRANSACTION_ID, pimsData);
+            pimsMsg = getPIMSDataField("<MSG>", (int)PIMSData.MSG_TEXT, pimsData);
 
             // The result code and message are stored before this check, so on a not-found reply
             // the card result slot and PimsMsg are set while the patient slots keep their earlier
@@ -279,77 +279,77 @@ namespace PICSWorkstation
                 return false;
             }
 
-            PatientData[(int)PatientField.CODE_SOURCE] = "CN=Veterans";
-            PatientData[(int)PatientField.NAME_FIRST] = getPIMSDataField("<NAME>", (int)PIMSData.FULL_NAME_LINE_FIRST, pimsData);
-            PatientData[(int)PatientField.NAME_MIDDLE] = getPIMSDataField("<NAME>", (int)PIMSData.FULL_NAME_LINE_MIDDLE, pimsData);
-            PatientData[(int)PatientField.NAME_LAST1] = getPIMSDataField("<NAME>", (int)PIMSData.FULL_NAME_LINE_LAST, pimsData);
-            PatientData[(int)PatientField.NAME_LAST2] = getPIMSDataField("<NAME1>", (int)PIMSData.LAST_NAME_LINE, pimsData);
-            PatientData[(int)PatientField.NAME_PREFIX] = getPIMSDataField("<NAME1>", (int)PIMSData.PRFIX_LINE, pimsData);
-            PatientData[(int)PatientField.NAME_SUFFIX] = getPIMSDataField("<NAME1>", (int)PIMSData.SUFIX_LINE, pimsData);
-            PatientData[(int)PatientField.NAME_DEGREE] = getPIMSDataField("<NAME1>", (int)PIMSData.DEGREE_LINE, pimsData);
-            PatientData[(int)PatientField.NAME_PSEUDONYM] = getPIMSDataField("<NAME1>", (int)PIMSData.PSEUDONYM_LINE, pimsData);
-            // Built after NAME_MIDDLE and NAME_LAST2 are read; for middle A and last2 B the result
+            PatientData[(int)PatientField.LeafPath] = "CN=Veterans";
+            PatientData[(int)PatientField.Full_Name] = getPIMSDataField("<NAME>", (int)PIMSData.NAME_FULL_NAME, pimsData);
+            PatientData[(int)PatientField.SSN] = getPIMSDataField("<NAME>", (int)PIMSData.NAME_SSN, pimsData);
+            PatientData[(int)PatientField.DateOfBirth] = getPIMSDataField("<NAME>", (int)PIMSData.NAME_DATE_OF_BIRTH, pimsData);
+            PatientData[(int)PatientField.FamilyName] = getPIMSDataField("<NAME1>", (int)PIMSData.NAME1_FAMILY, pimsData);
+            PatientData[(int)PatientField.GivenName] = getPIMSDataField("<NAME1>", (int)PIMSData.NAME1_GIVEN, pimsData);
+            PatientData[(int)PatientField.MiddleName] = getPIMSDataField("<NAME1>", (int)PIMSData.NAME1_MIDDLE, pimsData);
+            PatientData[(int)PatientField.NameSuffix] = getPIMSDataField("<NAME1>", (int)PIMSData.NAME1_SUFFIX, pimsData);
+            PatientData[(int)PatientField.NamePrefix] = getPIMSDataField("<NAME1>", (int)PIMSData.NAME1_PREFIX, pimsData);
+            // Built after SSN and FamilyName are read; for SSN A and family name B the result
             // is A-B.
-            PatientData[(int)PatientField.INFO_FULL_NAME] = PatientData[(int)PatientField.NAME_MIDDLE] + "-" + PatientData[(int)PatientField.NAME_LAST2];
+            PatientData[(int)PatientField.NameOfPatient] = PatientData[(int)PatientField.SSN] + "-" + PatientData[(int)PatientField.FamilyName];
 
-            PatientData[(int)PatientField.INFO_TYPE] = getPIMSDataField("<TYPE>", (int)PIMSData.MILITARY_STATUS_LINE, pimsData);
-            CardData[(int)CardField.PIMS_TYPE_SC] = getPIMSDataField("<TYPE>", (int)PIMSData.SERVICE_CONNECTED_LINE, pimsData);
-            CardData[(int)CardField.PIMS_TYPE_REMARK] = getPIMSDataField("<TYPE>", (int)PIMSData.TYPE_REMARK_LINE, pimsData);
+            PatientData[(int)PatientField.ServiceConnect] = getPIMSDataField("<TYPE>", (int)PIMSData.TYPE_SERVICE_CONNECTED, pimsData);
+            CardData[(int)CardField.POW] = getPIMSDataField("<TYPE>", (int)PIMSData.TYPE_POW, pimsData);
+            CardData[(int)CardField.PurpleHeart] = getPIMSDataField("<TYPE>", (int)PIMSData.TYPE_PURPLE_HEART, pimsData);
 
-            PatientData[(int)PatientField.PATH_ONSERVER] = getPIMSDataField("<PATAS>", (int)PIMSData.ON_SERVER_LINE, pimsData);
-            PatientData[(int)PatientField.PATH_ONSITE] = getPIMSDataField("<PATAS>", (int)PIMSData.ON_SITE_LINE, pimsData);
-            PatientData[(int)PatientField.PATH_OFFSITE] = getPIMSDataField("<PATAS>", (int)PIMSData.OFF_SITE_LINE, pimsData);
+            PatientData[(int)PatientField.Address1] = getPIMSDataField("<PATAS>", (int)PIMSData.PATAS_STREET1, pimsData);
+            PatientData[(int)PatientField.Address2] = getPIMSDataField("<PATAS>", (int)PIMSData.PATAS_STREET2, pimsData);
+            PatientData[(int)PatientField.Address3] = getPIMSDataField("<PATAS>", (int)PIMSData.PATAS_STREET3, pimsData);
 
-            PatientData[(int)PatientField.EXT_ID_INTERNAL] = getPIMSDataField("<PATAZ>", (int)PIMSData.INTERNAL_ID_LINE, pimsData);
-            PatientData[(int)PatientField.EXT_ID_EXTERNAL] = getPIMSDataField("<PATAZ>", (int)PIMSData.EXTERNAL_ID_LINE, pimsData);
-            PatientData[(int)PatientField.EXT_ID_TYPE] = getPIMSDataField("<PATAZ>", (int)PIMSData.EXTERNAL_ID_TYPE_LINE, pimsData);
+            PatientData[(int)PatientField.City] = getPIMSDataField("<PATAZ>", (int)PIMSData.PATAZ_CITY, pimsData);
+            PatientData[(int)PatientField.State] = getPIMSDataField("<PATAZ>", (int)PIMSData.PATAZ_STATE, pimsData);
+            PatientData[(int)PatientField.Zip] = getPIMSDataField("<PATAZ>", (int)PIMSData.PATAZ_ZIP, pimsData);
 
-            PatientData[(int)PatientField.INFO_MEDICALID] = getPIMSDataField("<MPI>", (int)PIMSData.MPI_LINE1, pimsData);
-            CardData[(int)CardField.PIMS_MPICHECKSUM] = getPIMSDataField("<MPI>", (int)PIMSData.MPI_LINE2, pimsData);
-            CardData[(int)CardField.PIMS_CID] = getPIMSDataField("<SITE>", (int)PIMSData.SITE_LINE1, pimsData);
+            PatientData[(int)PatientField.ICN] = getPIMSDataField("<MPI>", (int)PIMSData.MPI_ICN, pimsData);
+            CardData[(int)CardField.VetDFN] = getPIMSDataField("<MPI>", (int)PIMSData.MPI_DFN, pimsData);
+            CardData[(int)CardField.Location] = getPIMSDataField("<SITE>", (int)PIMSData.SITE_LOCATION, pimsData);
             // The chained assignment stores the site value both in the card slot and in
             // ConfigSettings.LocationNumber, so parsing also changes a shared setting.
-            ConfigSettings.LocationNumber = CardData[(int)CardField.LASTPIMS_SITE] = getPIMSDataField("<SITE>", (int)PIMSData.SITE_LINE2, pimsData);
-            CardData[(int)CardField.PIMS_SITENAME] = getPIMSDataField("<SITE>", (int)PIMSData.SITE_LINE3, pimsData);
+            ConfigSettings.LocationNumber = CardData[(int)CardField.LocationNumber] = getPIMSDataField("<SITE>", (int)PIMSData.SITE_LOCATION_NUMBER, pimsData);
+            CardData[(int)CardField.VISN] = getPIMSDataField("<SITE>", (int)PIMSData.SITE_VISN, pimsData);
 
-            PatientData[(int)PatientField.CODE_SERVER] = ConfigSettings.PicturePath;
-            // Must follow the CODE_SOURCE and INFO_FULL_NAME assignments, since both are passed in
+            PatientData[(int)PatientField.PicturePath] = ConfigSettings.PicturePath;
+            // Must follow the LeafPath and NameOfPatient assignments, since both are passed in
             // to build the tracking ID.
-            PatientData[(int)PatientField.INFO_TRACKID] = NCMDInterface.GenerateTrackingID(PatientData[(int)PatientField.CODE_SOURCE], PatientData[(int)PatientField.INFO_FULL_NAME], false);
+            PatientData[(int)PatientField.ImageTrackingID] = NCMDInterface.GenerateTrackingID(PatientData[(int)PatientField.LeafPath], PatientData[(int)PatientField.NameOfPatient], false);
 
-            PatientData[(int)PatientField.VISTA_LOCAL_PTR] = "";
-            // Same middle-dash-last2 joining as INFO_FULL_NAME.
-            CardData[(int)CardField.LASTPIMS_LASTFIRST] = PatientData[(int)PatientField.NAME_MIDDLE] + "-" + PatientData[(int)PatientField.NAME_LAST2];
+            PatientData[(int)PatientField.Email] = "";
+            // Same SSN-dash-family-name joining as NameOfPatient.
+            CardData[(int)CardField.NameOfCard] = PatientData[(int)PatientField.SSN] + "-" + PatientData[(int)PatientField.FamilyName];
 
-            CardData[(int)CardField.CODE_SOURCE] = "CN=Cards";
-            // Copies the medical ID read above, so this line must stay after that read.
-            CardData[(int)CardField.LASTPIMS_MPICODE] = PatientData[(int)PatientField.INFO_MEDICALID];
-            CardData[(int)CardField.CODE_COMPUTER] = Environment.MachineName;
-            CardData[(int)CardField.CODE_VISTA] = ConfigSettings.UserVistA;
-            CardData[(int)CardField.DATA_SOURCE] = "REQUEST";
-            CardData[(int)CardField.CODE_CARDPTR] = "";
-            CardData[(int)CardField.CODE_XMLPATH] = "";
-            CardData[(int)CardField.CODE_TIUIEN] = "";
-            CardData[(int)CardField.CODE_USERDUZ] = "";
+            CardData[(int)CardField.LeafPath] = "CN=Cards";
+            // Copies the ICN read above, so this line must stay after that read.
+            CardData[(int)CardField.Card_ICN] = PatientData[(int)PatientField.ICN];
+            CardData[(int)CardField.Station] = Environment.MachineName;
+            CardData[(int)CardField.IssuerVistA] = ConfigSettings.UserVistA;
+            CardData[(int)CardField.Card_Status] = "REQUEST";
+            CardData[(int)CardField.Version] = "";
+            CardData[(int)CardField.Type] = "";
+            CardData[(int)CardField.Manufacturer] = "";
+            CardData[(int)CardField.ExpirationDate] = "";
 
-            // Eight digits for the local year, month and day; the study date below adds hours,
-            // minutes and seconds in 24-hour form, giving fourteen digits.
-            CardData[(int)CardField.DATE_CODEDATE] = DateTime.Now.ToString("yyyyMMdd");
-            CardData[(int)CardField.CODE_CAPTUREBOX] = ConfigSettings.UserVistA;
-            CardData[(int)CardField.DATE_STUDYDATE] = DateTime.Now.ToString("yyyyMMddHHmmss");
+            // Eight digits for the local year, month and day; the workstation request date below
+            // adds hours, minutes and seconds in 24-hour form, giving fourteen digits.
+            CardData[(int)CardField.StatusChangeDate] = DateTime.Now.ToString("yyyyMMdd");
+            CardData[(int)CardField.StatusChangeBy] = ConfigSettings.UserVistA;
+            CardData[(int)CardField.WorkstationRequestDate] = DateTime.Now.ToString("yyyyMMddHHmmss");
 
-            CardData[(int)CardField.TIU_SECONDREVIEW] = "";
-            CardData[(int)CardField.TIU_EXTERNAL] = "";
-            CardData[(int)CardField.TIU_PATIENTQUEUE] = "";
-            CardData[(int)CardField.TIU_HOSPITALCARD] = "";
-            CardData[(int)CardField.TIU_BOXNUMBER] = "";
-            CardData[(int)CardField.TIU_VISITVAS] = "";
-            CardData[(int)CardField.DATE_VISITDATE] = "";
-            // The note slot gets 0 while the other TIU and visit slots are blanked.
-            CardData[(int)CardField.CODE_NOTEIEN] = "0";
+            CardData[(int)CardField.RequestFileDate] = "";
+            CardData[(int)CardField.RequestFilename] = "";
+            CardData[(int)CardField.AckReceiptDate] = "";
+            CardData[(int)CardField.AckFilename] = "";
+            CardData[(int)CardField.AcceptRejectCode] = "";
+            CardData[(int)CardField.CompletedDate] = "";
+            CardData[(int)CardField.CompletedFilename] = "";
+            // TransmitAttempts gets 0 while the file, acknowledgement and completion slots are blanked.
+            CardData[(int)CardField.TransmitAttempts] = "0";
 
-            CardData[(int)CardField.SYS_MDWSUSRNT] = ConfigSettings.UserNT;
-            CardData[(int)CardField.SYS_MDWSVERS] = ConfigSettings.AppVersion;
+            CardData[(int)CardField.IssuerNT] = ConfigSettings.UserNT;
+            CardData[(int)CardField.ClientVersion] = ConfigSettings.AppVersion;
 
             return true;
         }
