@@ -167,7 +167,6 @@ namespace PICSWorkstation
                 return false;
             }
 
-            string strTemp = strPropertiesSet;
             // Single-element parallel arrays: slot 0 pairs property code 209 with the target path
             // PicPath.
             Array objProperties = Array.CreateInstance(typeof(int), 1);
@@ -177,7 +176,7 @@ namespace PICSWorkstation
             int pIntWSPicture = 209;
             int pIntPosition;
             //Lets Find the the Picture Property and its Position
-            pos = strTemp.IndexOf("Picture^");
+            pos = strPropertiesSet.IndexOf("Picture^");
             //Lets set the Position for the Photo and its valu PicPath
             pIntPosition = 0;
             objProperties.SetValue(pIntWSPicture, pIntPosition);
@@ -564,7 +563,6 @@ namespace PICSWorkstation
             int posHat;
             int posHat1;
             int posHat2;
-            string SingleEntry = "";
             List<string> histList = new List<string>();
             histList.Clear();
 
@@ -598,8 +596,7 @@ namespace PICSWorkstation
                 SearchResults = SearchResults.Substring(posHat1 + 1);
                 posHat2 = SearchResults.IndexOf('^');
                 subStr += "|" + SearchResults.Substring(0, posHat2).Trim();
-                SingleEntry = subStr;
-                histList.Add(SingleEntry);
+                histList.Add(subStr);
                 SearchResults = SearchResults.Substring(posHat2 + 1);
             }
 
@@ -620,7 +617,6 @@ namespace PICSWorkstation
             string strErr = "";
             int posHat;
             int posHat2;
-            string SingleEntry = "";
             string sLocationNumber = "";
             List<string> reIssueList = new List<string>();
 
@@ -650,8 +646,7 @@ namespace PICSWorkstation
                     SearchResults = SearchResults.Substring(posHat + 1);
                     posHat2 = SearchResults.IndexOf('^');
                     subStr += "|" + SearchResults.Substring(0, posHat2).Trim();
-                    SingleEntry = subStr;
-                    reIssueList.Add(SingleEntry);
+                    reIssueList.Add(subStr);
                     SearchResults = SearchResults.Substring(posHat2 + 1);
                 }
             }
@@ -961,7 +956,7 @@ namespace PICSWorkstation
             }
             if (NumberOfCardValues > 10 && CardValues[10] != "")
             {
-                string DOB = CardValues[10];
+                string statusChangeDate = CardValues[10];
                 propIndex = 409;
                 objProperties.SetValue(propIndex, j);
 
@@ -976,7 +971,7 @@ namespace PICSWorkstation
                     if (DateTime.TryParseExact(CardValues[10], "yyyyMMdd", DateTimeFormatInfo.InvariantInfo,
                                                         DateTimeStyles.None, out date))
                     {
-                        objValues.SetValue(DOB, j);
+                        objValues.SetValue(statusChangeDate, j);
                     } else
                     {
                         //if fails then parse string as a datetime and then format as correct date
@@ -1641,8 +1636,7 @@ namespace PICSWorkstation
                             Value = ConfigSettings.NCMDPassword;
                         if (Value != null)
                         {
-                            string Value2 = DecryptString(Value);
-                            SetPassword(Value2);
+                            SetPassword(DecryptString(Value));
                         }
                     }
                 }

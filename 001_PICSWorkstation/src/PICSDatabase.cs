@@ -47,8 +47,7 @@ namespace PICSWorkstation
         private const int PatientData_LeafPath = 0;
         /// <summary>
         /// These are positions 0 to 20 of PatientData, and ValidateRequest requires exactly 21
-        /// entries. CreateRequest reads some of these fields by literal index rather than by these
-        /// names, so renumbering a field means changing both places.
+        /// entries.
         /// </summary>
         private const int PatientData_NameOfPatient = 1;
         private const int PatientData_NamePrefix = 2;
@@ -76,8 +75,7 @@ namespace PICSWorkstation
         /// <summary>
         /// CardData positions do not follow declaration order. Positions 0 to 21 run from LeafPath
         /// to TransmitAttempts, and 22 to 29 hold VetDFN through ClientVersion, giving the 30
-        /// entries ValidateRequest demands. ValidateRequest and SaveDeletedPatientInfoAndPicture
-        /// use the literal indexes 23 and 24 instead of these names.
+        /// entries ValidateRequest demands.
         /// </summary>
         private const int CardData_NameOfCard = 23;
         private const int CardData_Location = 1;
@@ -216,15 +214,15 @@ namespace PICSWorkstation
             bool bFoundDatabase = false;
             // The instance name is built the same way as PICS_SERVER but does not read that field,
             // so changing PICS_SERVER does not change where this check looks.
-            string strDatabaseName = PICSWorkstation.PICSDatabase.PICS_DATABASE;
+            string strDatabaseName = PICS_DATABASE;
             string strInstanceName = System.Environment.MachineName + @"\PICS";
 
             Server TestServer = new Server(strInstanceName);
-            foreach (Microsoft.SqlServer.Management.Smo.Database PICSDatabase in TestServer.Databases)
+            foreach (Microsoft.SqlServer.Management.Smo.Database database in TestServer.Databases)
             {
 
                 // The loop visits every database even after a match; a match only sets the flag.
-                if (PICSDatabase.Name == strDatabaseName)
+                if (database.Name == strDatabaseName)
                 {
                     bFoundDatabase = true;
                 }
@@ -304,7 +302,7 @@ namespace PICSWorkstation
                 s.ConnectionContext.Connect();
 
                 //Find PICS databases in instance
-                Microsoft.SqlServer.Management.Smo.Database PICSWorkstation = s.Databases[PICS_DATABASE];
+                Microsoft.SqlServer.Management.Smo.Database workstationDatabase = s.Databases[PICS_DATABASE];
 
                 // Find PICSUser in current instance
                 Login PICSUser = new Login(s, PICSUsername);
@@ -322,7 +320,7 @@ namespace PICSWorkstation
 
                 //For PICSDB create PICSUser as DBO user and assign to database
 
-                User PICSDBUser = new User(PICSWorkstation, PICSUsername);
+                User PICSDBUser = new User(workstationDatabase, PICSUsername);
                 // The user inside PICSWorkstation is tied to the server login of the same name.
                 // The grant and role memberships below refer to it by that name.
                 PICSDBUser.Login = PICSUsername;
@@ -340,19 +338,19 @@ namespace PICSWorkstation
                 PICSDBUserPermissions.Execute = true;
 
                 //grant the permissions to the appropriate database files
-                PICSWorkstation.Grant(PICSDBUserPermissions, PICSUsername);
+                workstationDatabase.Grant(PICSDBUserPermissions, PICSUsername);
 
                 //add user as DBO for each PICSWorkstation database - data reader and writer
-                DatabaseRole PICSDBuserReadOnly = new DatabaseRole(PICSWorkstation, "db_datareader");
+                DatabaseRole readerRole = new DatabaseRole(workstationDatabase, "db_datareader");
 
                 // db_datareader gives SELECT on all tables and db_datawriter gives INSERT, UPDATE
                 // and DELETE. UPDATE rights, which the permission set above leaves out, therefore
                 // come from the writer role. UpdateRequestStatus and IncrementRequestCount depend
                 // on them.
-                PICSDBuserReadOnly.AddMember(PICSUsername);
+                readerRole.AddMember(PICSUsername);
 
-                DatabaseRole PICSDBuserWritable = new DatabaseRole(PICSWorkstation, "db_datawriter");
-                PICSDBuserWritable.AddMember(PICSUsername);
+                DatabaseRole writerRole = new DatabaseRole(workstationDatabase, "db_datawriter");
+                writerRole.AddMember(PICSUsername);
 
 
             }
@@ -434,10 +432,10 @@ namespace PICSWorkstation
             try
             {
                 // Get Audit Retention Period in months. If not in registry, add to registry
-                string xAuditRetentionPeriod = ConfigSettings.AuditRetentionPeriod;
-                if (xAuditRetentionPeriod == null)
+                string retentionPeriod = ConfigSettings.AuditRetentionPeriod;
+                if (retentionPeriod == null)
                 {
-                    xAuditRetentionPeriod = "12";
+                    retentionPeriod = "12";
                     ConfigSettings.AuditRetentionPeriod = "12";
                 }
 
@@ -452,7 +450,7 @@ namespace PICSWorkstation
                 // The period goes in as a string parameter, and SQL Server converts it to an
                 // integer to compare with DateDiff's result. A non-numeric setting therefore makes
                 // the statement fail and the method return false.
-                AddStringParameter(DatabaseCommand, "@RetentionPeriod", xAuditRetentionPeriod);
+                AddStringParameter(DatabaseCommand, "@RetentionPeriod", retentionPeriod);
 
                 DatabaseCommand.ExecuteNonQuery();
             }
@@ -572,19 +570,17 @@ namespace PICSWorkstation
 
             
             // Check To See If Required Fields Are Filled Out
-            if (TheRequest.PatientData[1].Length == 0)     // NameOfPatient
+            if (TheRequest.PatientData[PatientData_NameOfPatient].Length == 0)     // NameOfPatient
                 return false;
             
-            // The required fields use literal indexes: 1 and 9 match PatientData_NameOfPatient and
-            // PatientData_ICN, and 23 and 24 match CardData_NameOfCard and CardData_Card_ICN. Only
-            // an empty string fails; whitespace passes.
-            if (TheRequest.PatientData[9].Length == 0)     // ICN
+            // Only an empty string fails; whitespace passes.
+            if (TheRequest.PatientData[PatientData_ICN].Length == 0)     // ICN
                 return false;
 
-            if (TheRequest.CardData[23].Length == 0)       // Card Name
+            if (TheRequest.CardData[CardData_NameOfCard].Length == 0)       // Card Name
                 return false;
 
-            if (TheRequest.CardData[24].Length == 0)       // Card ICN
+            if (TheRequest.CardData[CardData_Card_ICN].Length == 0)       // Card ICN
                 return false;
 
             // Request Is Considerted Valid
@@ -647,36 +643,35 @@ namespace PICSWorkstation
                     "(Pat_LeafPath, NameOfPatient, FullName, NamePrefix, GivenName, MiddleName, FamilyName, NameSuffix, SSN, DateOfBirth, Pat_ICN, PicturePath, City, State, Email, Address1, Address2, Address3, Zip, ServiceConnect, ImageTrackingID) " +
                     "VALUES " +
                     "(@Pat_LeafPath, @NameOfPatient, @FullName, @NamePrefix, @GivenName, @MiddleName, @FamilyName, @NameSuffix, @SSN, Convert (varchar," +
-                    HandleEmptyDate(string.Format("{0:00/00/####}",int.Parse(NewRequest.PatientData[8]))) + ",101) , " +
+                    HandleEmptyDate(string.Format("{0:00/00/####}",int.Parse(NewRequest.PatientData[PatientData_DateOfBirth]))) + ",101) , " +
                     "@Pat_ICN, @PicturePath, @City, @State, @Email, @Address1, @Address2, @Address3, @Zip, @ServiceConnect, @ImageTrackingID)";
                 
                 // One SqlCommand bound to the transaction is reused for every statement below, so
                 // all of them run inside it. While a local transaction is pending, a command on
                 // this connection that is not enlisted in it is refused.
                 DatabaseCommand = new SqlCommand(SQL, DatabaseConnection, SQLTransaction);
-                // The literal indexes here must stay in step with the PatientData_ constants. SSN
-                // is index 6 and NameSuffix index 7, although the column list names them the other
-                // way round.
-                AddStringParameter(DatabaseCommand, "@Pat_LeafPath", NewRequest.PatientData[0]);
-                AddStringParameter(DatabaseCommand, "@NameOfPatient", NewRequest.PatientData[1]);
-                AddStringParameter(DatabaseCommand, "@FullName", NewRequest.PatientData[19]);
-                AddStringParameter(DatabaseCommand, "@NamePrefix", NewRequest.PatientData[2]);
-                AddStringParameter(DatabaseCommand, "@GivenName", NewRequest.PatientData[3]);
-                AddStringParameter(DatabaseCommand, "@MiddleName", NewRequest.PatientData[4]);
-                AddStringParameter(DatabaseCommand, "@FamilyName", NewRequest.PatientData[5]);
-                AddStringParameter(DatabaseCommand, "@NameSuffix", NewRequest.PatientData[7]);
-                AddStringParameter(DatabaseCommand, "@SSN", NewRequest.PatientData[6]);
-                AddStringParameter(DatabaseCommand, "@Pat_ICN", NewRequest.PatientData[9]);
-                AddStringParameter(DatabaseCommand, "@PicturePath", NewRequest.PatientData[10]);
-                AddStringParameter(DatabaseCommand, "@City", NewRequest.PatientData[11]);
-                AddStringParameter(DatabaseCommand, "@State", NewRequest.PatientData[12]);
-                AddStringParameter(DatabaseCommand, "@Email", NewRequest.PatientData[13]);
-                AddStringParameter(DatabaseCommand, "@Address1", NewRequest.PatientData[14]);
-                AddStringParameter(DatabaseCommand, "@Address2", NewRequest.PatientData[15]);
-                AddStringParameter(DatabaseCommand, "@Address3", NewRequest.PatientData[16]);
-                AddStringParameter(DatabaseCommand, "@Zip", NewRequest.PatientData[17]);
-                AddStringParameter(DatabaseCommand, "@ServiceConnect", NewRequest.PatientData[18]);
-                AddStringParameter(DatabaseCommand, "@ImageTrackingID", NewRequest.PatientData[20]);
+                // SSN is index 6 and NameSuffix index 7, although the column list names them the
+                // other way round.
+                AddStringParameter(DatabaseCommand, "@Pat_LeafPath", NewRequest.PatientData[PatientData_LeafPath]);
+                AddStringParameter(DatabaseCommand, "@NameOfPatient", NewRequest.PatientData[PatientData_NameOfPatient]);
+                AddStringParameter(DatabaseCommand, "@FullName", NewRequest.PatientData[PatientData_Full_Name]);
+                AddStringParameter(DatabaseCommand, "@NamePrefix", NewRequest.PatientData[PatientData_NamePrefix]);
+                AddStringParameter(DatabaseCommand, "@GivenName", NewRequest.PatientData[PatientData_GivenName]);
+                AddStringParameter(DatabaseCommand, "@MiddleName", NewRequest.PatientData[PatientData_MiddleName]);
+                AddStringParameter(DatabaseCommand, "@FamilyName", NewRequest.PatientData[PatientData_FamilyName]);
+                AddStringParameter(DatabaseCommand, "@NameSuffix", NewRequest.PatientData[PatientData_NameSuffix]);
+                AddStringParameter(DatabaseCommand, "@SSN", NewRequest.PatientData[PatientData_SSN]);
+                AddStringParameter(DatabaseCommand, "@Pat_ICN", NewRequest.PatientData[PatientData_ICN]);
+                AddStringParameter(DatabaseCommand, "@PicturePath", NewRequest.PatientData[PatientData_PicturePath]);
+                AddStringParameter(DatabaseCommand, "@City", NewRequest.PatientData[PatientData_City]);
+                AddStringParameter(DatabaseCommand, "@State", NewRequest.PatientData[PatientData_State]);
+                AddStringParameter(DatabaseCommand, "@Email", NewRequest.PatientData[PatientData_Email]);
+                AddStringParameter(DatabaseCommand, "@Address1", NewRequest.PatientData[PatientData_Address1]);
+                AddStringParameter(DatabaseCommand, "@Address2", NewRequest.PatientData[PatientData_Address2]);
+                AddStringParameter(DatabaseCommand, "@Address3", NewRequest.PatientData[PatientData_Address3]);
+                AddStringParameter(DatabaseCommand, "@Zip", NewRequest.PatientData[PatientData_Zip]);
+                AddStringParameter(DatabaseCommand, "@ServiceConnect", NewRequest.PatientData[PatientData_ServiceConnect]);
+                AddStringParameter(DatabaseCommand, "@ImageTrackingID", NewRequest.PatientData[PatientData_ImageTrackingID]);
 
                 DatabaseCommand.ExecuteNonQuery();
 
@@ -929,14 +924,14 @@ namespace PICSWorkstation
             } catch {
 
                 try {
-                    System.DateTime ParsedDateTime = System.DateTime.ParseExact(DateToCheck, "yyyyMMdd", (IFormatProvider)enUS);
+                    System.DateTime ParsedDateTime = System.DateTime.ParseExact(DateToCheck, "yyyyMMdd", enUS);
                     // ToShortDateString uses the current culture, so the output pattern depends on
                     // workstation settings even though the input pattern is fixed.
                     return "'" + ParsedDateTime.ToShortDateString() + "'";
                 } catch {
                     try {
 
-                        System.DateTime ParsedDateTime = System.DateTime.ParseExact(DateToCheck, "yyyyMMddHHmmss", (IFormatProvider)enUS);
+                        System.DateTime ParsedDateTime = System.DateTime.ParseExact(DateToCheck, "yyyyMMddHHmmss", enUS);
                         // Without a format provider, the "/" in this custom pattern is replaced by
                         // the current culture's date separator. The time of day is kept along with
                         // the date.
@@ -976,15 +971,15 @@ namespace PICSWorkstation
                 // refused. The lookup must also come before the Request row is deleted, since that
                 // row stores the two IDs. CustomQuery swallows query errors, so a failed lookup
                 // shows up as the not-found exception.
-                DataSet DataTable = CustomQuery(SQL, ref ErrorMsg);
+                DataSet requestIDs = CustomQuery(SQL, ref ErrorMsg);
 
-                if( IsDataSetEmpty(DataTable) == true )
+                if( IsDataSetEmpty(requestIDs) == true )
                     throw new Exception("Request not found.");
 
-                DataRow DataRow = DataTable.Tables[0].Rows[0];
+                DataRow row = requestIDs.Tables[0].Rows[0];
 
-                int PatientDataID = Convert.ToInt32(DataRow["PatientDataID"]);
-                int CardDataID = Convert.ToInt32(DataRow["CardDataID"]);
+                int PatientDataID = Convert.ToInt32(row["PatientDataID"]);
+                int CardDataID = Convert.ToInt32(row["CardDataID"]);
 
 
                 // Create deletion commands
@@ -1038,7 +1033,7 @@ namespace PICSWorkstation
         /// <summary>
         /// Archives a request before deletion. It reads the request with GetRequest, writes the
         /// PatientData and CardData arrays as pipe-separated single lines into two text files, then
-        /// copies the photo at PatientData[10] into the archive folder and deletes the original.
+        /// copies the photo at its PicturePath into the archive folder and deletes the original.
         /// All files go into ConfigSettings.DeletedTransactionPath. Nothing is written and false is
         /// returned when GetRequest reports failure, and exceptions from file operations propagate
         /// to the caller.
@@ -1053,8 +1048,8 @@ namespace PICSWorkstation
             string JPGFilename = "";
             Request TheRequest = new Request();
             FileStream fileStream;
-            StreamWriter writeRealtimeToStream;
-            string RealtimeLine = "";
+            StreamWriter writer;
+            string dataLine = "";
 
             // The prefix is year_month_day_hour_minute_second_ from the local clock, with each
             // field after the year padded to two digits; hour 9 and minute 5 become 09 and 05.
@@ -1081,12 +1076,12 @@ namespace PICSWorkstation
 
                 //create filenames
 
-                PatientInfoFilename = String.Format("{0}\\{1}{2}_Patient{3}.txt", ConfigSettings.DeletedTransactionPath, filenamePrefix, TheRequest.PatientData[1], ReqID);
-                // The card file and the photo are named after the card name at CardData[23], the
-                // patient file after the name at PatientData[1]. The request ID ends each name:
+                PatientInfoFilename = String.Format("{0}\\{1}{2}_Patient{3}.txt", ConfigSettings.DeletedTransactionPath, filenamePrefix, TheRequest.PatientData[PatientData_NameOfPatient], ReqID);
+                // The card file and the photo are named after the card name, the patient file
+                // after the patient's name. The request ID ends each name:
                 // request 42 gives ..._Patient42.txt, ..._Card42.txt and ..._42.jpg.
-                CardInfoFilename = String.Format("{0}\\{1}{2}_Card{3}.txt", ConfigSettings.DeletedTransactionPath, filenamePrefix, TheRequest.CardData[23], ReqID);
-                JPGFilename = String.Format("{0}\\{1}{2}_{3}.jpg", ConfigSettings.DeletedTransactionPath, filenamePrefix, TheRequest.CardData[23], ReqID);
+                CardInfoFilename = String.Format("{0}\\{1}{2}_Card{3}.txt", ConfigSettings.DeletedTransactionPath, filenamePrefix, TheRequest.CardData[CardData_NameOfCard], ReqID);
+                JPGFilename = String.Format("{0}\\{1}{2}_{3}.jpg", ConfigSettings.DeletedTransactionPath, filenamePrefix, TheRequest.CardData[CardData_NameOfCard], ReqID);
 
                 //save patient info
 
@@ -1094,8 +1089,8 @@ namespace PICSWorkstation
                 // OpenOrCreate does not truncate an existing file, so a same-named older file
                 // would keep any bytes beyond the new line. The timestamp prefix makes such a
                 // clash depend on the same second, name and request ID.
-                writeRealtimeToStream = new StreamWriter(fileStream);
-                RealtimeLine = "";
+                writer = new StreamWriter(fileStream);
+                dataLine = "";
 
                 // For a one-dimensional array GetLength(0) equals Length: 21 fields give 20
                 // separators. An array ["a","b","c"] becomes "a|b|c". A field that itself contains
@@ -1103,41 +1098,41 @@ namespace PICSWorkstation
                 int iLength = TheRequest.PatientData.GetLength(0);
                 for (int i = 0; i < iLength; i++)
                 {
-                    RealtimeLine += TheRequest.PatientData[i] + ((i < (iLength - 1)) ? Separator : "");
+                    dataLine += TheRequest.PatientData[i] + ((i < (iLength - 1)) ? Separator : "");
                 }
 
-                writeRealtimeToStream.WriteLine(RealtimeLine);
+                writer.WriteLine(dataLine);
 
                 // Closing the writer flushes its buffer and also closes the stream it wraps, so
                 // the second Close has nothing left to do.
-                writeRealtimeToStream.Close();
+                writer.Close();
                 fileStream.Close();
 
                 //save card info
 
                 fileStream = new FileStream(CardInfoFilename, FileMode.OpenOrCreate, FileAccess.Write);
-                writeRealtimeToStream = new StreamWriter(fileStream);
-                RealtimeLine = "";
+                writer = new StreamWriter(fileStream);
+                dataLine = "";
 
                 // Same layout for CardData: 30 fields joined by 29 separators.
                 iLength = TheRequest.CardData.GetLength(0);
                 for (int i = 0; i < iLength; i++)
                 {
-                    RealtimeLine += TheRequest.CardData[i] + ((i < (iLength - 1)) ? Separator : "");
+                    dataLine += TheRequest.CardData[i] + ((i < (iLength - 1)) ? Separator : "");
                 }
 
-                writeRealtimeToStream.WriteLine(RealtimeLine);
+                writer.WriteLine(dataLine);
 
-                writeRealtimeToStream.Close();
+                writer.Close();
                 fileStream.Close();
 
                 //save picture
 
-                File.Copy(TheRequest.PatientData[10], JPGFilename, true);
+                File.Copy(TheRequest.PatientData[PatientData_PicturePath], JPGFilename, true);
                 // The original photo is deleted only after the copy succeeds, because a failed
                 // File.Copy throws before this line. The copy overwrites an existing archive file
                 // of the same name.
-                File.Delete(TheRequest.PatientData[10]);
+                File.Delete(TheRequest.PatientData[PatientData_PicturePath]);
 
 
 
@@ -1561,14 +1556,11 @@ namespace PICSWorkstation
             Parameters.Add(new SqlParameter("@EndDate", EndDate + " 11:59:59 PM"));
 
             string SQL = strSelect + strFromClause + strWhereClause + strOrderClause;
-            DataSet TheDataSet;
 
             // ArrayList.ToArray(typeof(SqlParameter)) returns an Array whose elements are
             // SqlParameter, hence the cast. The private CustomQuery overload attaches the
             // parameters to the adapter's select command.
-            TheDataSet = CustomQuery(SQL, (SqlParameter[])Parameters.ToArray(typeof(SqlParameter)), ref ErrorMsg);
-
-            return TheDataSet;
+            return CustomQuery(SQL, (SqlParameter[])Parameters.ToArray(typeof(SqlParameter)), ref ErrorMsg);
         }
 
 
@@ -1717,18 +1709,18 @@ namespace PICSWorkstation
             bool Status = true;
 
             FileInfo file = new FileInfo(strScriptName);
-            string qryBuildDB;
+            string qryUpdateDB;
             using (StreamReader reader = file.OpenText())
-                qryBuildDB = reader.ReadToEnd();
+                qryUpdateDB = reader.ReadToEnd();
 
-            string PICSUsername;
-            string PICSPassword;
-            PICSDatabase.GetSecurityInfoSA(out PICSUsername, out PICSPassword);
+            string SAUsername;
+            string SAPassword;
+            PICSDatabase.GetSecurityInfoSA(out SAUsername, out SAPassword);
 
             string ConnectionString;
 
             // Open a connection to the PICSWorkstation database as the SA
-            ConnectionString = "server=" + System.Environment.MachineName + @"\PICS" + ";database=PICSWorkstation;uid=" + PICSUsername + ";pwd=" + PICSPassword;
+            ConnectionString = "server=" + System.Environment.MachineName + @"\PICS" + ";database=" + PICS_DATABASE + ";uid=" + SAUsername + ";pwd=" + SAPassword;
 
             SqlConnection Connection = new SqlConnection(ConnectionString);
             Server s = new Server(new ServerConnection(Connection));
@@ -1736,7 +1728,7 @@ namespace PICSWorkstation
 
             try
             {
-                s.ConnectionContext.ExecuteNonQuery(qryBuildDB);
+                s.ConnectionContext.ExecuteNonQuery(qryUpdateDB);
             }
             catch (Exception e)
             {
