@@ -113,10 +113,10 @@ namespace PICSWorkstation
                 if (i == myPlace)
                 {
                     // Create a new ListView control. 
-                    ListView firstListView = new ListView();
+                    ListView detailsListView = new ListView();
 
-                    // Sets the size and location of listView1.
-                    firstListView.Bounds = new Rectangle(new Point(10, 10),
+                    // Sets the size and location of the list view.
+                    detailsListView.Bounds = new Rectangle(new Point(10, 10),
                         new Size(400, 380));
 
                     // The title uses PatientData[1], the same value validated later as
@@ -124,17 +124,17 @@ namespace PICSWorkstation
                     this.Text = "Request Detail For: " + request.PatientData[1];
 
                     // Set the view to show details. 
-                    firstListView.View = View.Details;
+                    detailsListView.View = View.Details;
                     // Do not allow the user to edit item text. 
-                    firstListView.LabelEdit = false;
+                    detailsListView.LabelEdit = false;
                     // Allow the user to rearrange columns. 
-                    firstListView.AllowColumnReorder = true;
+                    detailsListView.AllowColumnReorder = true;
                     // Hide check boxes. 
-                    firstListView.CheckBoxes = false;
+                    detailsListView.CheckBoxes = false;
                     // Select the item and subitems when selection is made.
-                    firstListView.FullRowSelect = true;
+                    detailsListView.FullRowSelect = true;
                     // Display grid lines.
-                    firstListView.GridLines = true;
+                    detailsListView.GridLines = true;
                     // Create columns for the items and subitems.
 
                     // RequestID
@@ -143,76 +143,76 @@ namespace PICSWorkstation
                     // Every validated row follows this pattern: an empty or null err picks image
                     // 0, the check mark, and any returned text picks image 1, the red cross; both
                     // indices refer to the ImageList built at the end.
-                    ListViewItem item0;
+                    ListViewItem requestIDItem;
                     if (string.IsNullOrEmpty(err))
-                        item0 = new ListViewItem("RequestID", 0);
+                        requestIDItem = new ListViewItem("RequestID", 0);
                     else
-                        item0 = new ListViewItem("RequestID", 1);
+                        requestIDItem = new ListViewItem("RequestID", 1);
                     // Subitems must be added in this order, value then message, to line up with
                     // the Value and Format Violation columns added later.
-                    item0.SubItems.Add(request.RequestID.ToString());
-                    item0.SubItems.Add(err);
+                    requestIDItem.SubItems.Add(request.RequestID.ToString());
+                    requestIDItem.SubItems.Add(err);
 
                     // Status
                     err = Utility.IsEmptyOrNull(request.Status.ToString());
-                    ListViewItem item1;
+                    ListViewItem requestStatusItem;
                     if (string.IsNullOrEmpty(err))
-                        item1 = new ListViewItem("RequestStatus", 0);
+                        requestStatusItem = new ListViewItem("RequestStatus", 0);
                     else
-                        item1 = new ListViewItem("RequestStatus", 1);
-                    item1.SubItems.Add(request.Status.ToString());
-                    item1.SubItems.Add(err);
+                        requestStatusItem = new ListViewItem("RequestStatus", 1);
+                    requestStatusItem.SubItems.Add(request.Status.ToString());
+                    requestStatusItem.SubItems.Add(err);
 
                     // RequestDate
                     err = Utility.IsThisDate(request.RequestDate.ToShortDateString(), true);
                     // The same date check is used for both request dates and, with the true flag,
                     // for StatusChangeDate and DateOfBirth; only ExpirationDate passes false.
-                    ListViewItem item2;
+                    ListViewItem requestDateItem;
                     if (string.IsNullOrEmpty(err))
-                        item2 = new ListViewItem("RequestDate", 0);
+                        requestDateItem = new ListViewItem("RequestDate", 0);
                     else
-                        item2 = new ListViewItem("RequestDate", 1);
-                    item2.SubItems.Add(request.RequestDate.ToShortDateString());
-                    item2.SubItems.Add(err);
+                        requestDateItem = new ListViewItem("RequestDate", 1);
+                    requestDateItem.SubItems.Add(request.RequestDate.ToShortDateString());
+                    requestDateItem.SubItems.Add(err);
 
                     // LastAttemptDate
                     err = Utility.IsThisDate(request.LastAttemptDate.ToShortDateString(), true);
-                    ListViewItem item3;
+                    ListViewItem lastAttemptDateItem;
                     if (string.IsNullOrEmpty(err))
-                        item3 = new ListViewItem("LastAttemptDate", 0);
+                        lastAttemptDateItem = new ListViewItem("LastAttemptDate", 0);
                     else
-                        item3 = new ListViewItem("LastAttemptDate", 1);
-                    item3.SubItems.Add(request.LastAttemptDate.ToShortDateString());
-                    item3.SubItems.Add(err);
+                        lastAttemptDateItem = new ListViewItem("LastAttemptDate", 1);
+                    lastAttemptDateItem.SubItems.Add(request.LastAttemptDate.ToShortDateString());
+                    lastAttemptDateItem.SubItems.Add(err);
 
                     // PatientDataError
-                    ListViewItem item4 = new ListViewItem("PatientDataError", 2);
+                    ListViewItem patientDataErrorItem = new ListViewItem("PatientDataError", 2);
                     // Image index 2 is beyond the two images loaded, so this and the other
                     // unvalidated rows show no icon at all, neither check nor cross.
-                    item4.Checked = true;
-                    item4.SubItems.Add(request.PatientDataError.ToString());
-                    item4.SubItems.Add("");
+                    patientDataErrorItem.Checked = true;
+                    patientDataErrorItem.SubItems.Add(request.PatientDataError.ToString());
+                    patientDataErrorItem.SubItems.Add("");
 
                     // CardDataError
-                    ListViewItem item5 = new ListViewItem("CardDataError", 2);
-                    item5.Checked = true;
-                    item5.SubItems.Add(request.CardDataError.ToString());
-                    item5.SubItems.Add("");
+                    ListViewItem cardDataErrorItem = new ListViewItem("CardDataError", 2);
+                    cardDataErrorItem.Checked = true;
+                    cardDataErrorItem.SubItems.Add(request.CardDataError.ToString());
+                    cardDataErrorItem.SubItems.Add("");
 
                     // LastAttenptByUserNT
-                    ListViewItem item6 = new ListViewItem("LastAttemptByUserNT", 2);
-                    item6.Checked = true;
-                    item6.SubItems.Add(request.LastAttemptByUserNT.ToString());
-                    item6.SubItems.Add("");
+                    ListViewItem lastAttemptByUserNTItem = new ListViewItem("LastAttemptByUserNT", 2);
+                    lastAttemptByUserNTItem.Checked = true;
+                    lastAttemptByUserNTItem.SubItems.Add(request.LastAttemptByUserNT.ToString());
+                    lastAttemptByUserNTItem.SubItems.Add("");
 					
                     // Pat_LeafPath
-                    ListViewItem item7 = new ListViewItem("Pat_LeafPath", 2);
-                    item7.Checked = true;
+                    ListViewItem patLeafPathItem = new ListViewItem("Pat_LeafPath", 2);
+                    patLeafPathItem.Checked = true;
                     // PatientData is read by fixed position: 0 is the leaf path, 1 the patient
                     // name, and so on up to 20; the positions must match whatever filled the
                     // array.
-                    item7.SubItems.Add(request.PatientData[0]);
-                    item7.SubItems.Add("");
+                    patLeafPathItem.SubItems.Add(request.PatientData[0]);
+                    patLeafPathItem.SubItems.Add("");
 
                     // NameOfPatient
                     err = Utility.IsEmptyOrNull(request.PatientData[1]); 
@@ -220,87 +220,87 @@ namespace PICSWorkstation
                     // both texts in one cell and any non-empty part turns the row red.
                     err += Utility.CharacterRangeOK(request.PatientData[1], 1, 30);
 
-                    ListViewItem item8;
+                    ListViewItem nameOfPatientItem;
                     if (string.IsNullOrEmpty(err))
-                        item8 = new ListViewItem("NameOfPatient", 0);
+                        nameOfPatientItem = new ListViewItem("NameOfPatient", 0);
                     else
-                        item8 = new ListViewItem("NameOfPatient", 1);
-                    item8.SubItems.Add(request.PatientData[1]);
-                    item8.SubItems.Add(err);
+                        nameOfPatientItem = new ListViewItem("NameOfPatient", 1);
+                    nameOfPatientItem.SubItems.Add(request.PatientData[1]);
+                    nameOfPatientItem.SubItems.Add(err);
 					
                     // NamePrefix
                     err = Utility.CharacterRangeOK(request.PatientData[2], 0, 10);
                     // Bounds 0 and 10 are passed here, where NameOfPatient's range check uses 1
                     // and 30 and FamilyName's uses 1 and 35.
-                    ListViewItem item9;
+                    ListViewItem namePrefixItem;
                     if (string.IsNullOrEmpty(err))
-                        item9 = new ListViewItem("NamePrefix", 0);
+                        namePrefixItem = new ListViewItem("NamePrefix", 0);
                     else
-                        item9 = new ListViewItem("NamePrefix", 1);
-                    item9.SubItems.Add(request.PatientData[2]);
-                    item9.SubItems.Add(err);
+                        namePrefixItem = new ListViewItem("NamePrefix", 1);
+                    namePrefixItem.SubItems.Add(request.PatientData[2]);
+                    namePrefixItem.SubItems.Add(err);
 					
                     // FirstName
                     err = Utility.CharacterRangeOK(request.PatientData[3], 0, 25);
-                    ListViewItem item10;
+                    ListViewItem firstNameItem;
                     if (string.IsNullOrEmpty(err))
-                        item10 = new ListViewItem("FirstName", 0);
+                        firstNameItem = new ListViewItem("FirstName", 0);
                     else
-                        item10 = new ListViewItem("FirstName", 1);
-                    item10.SubItems.Add(request.PatientData[3]);
-                    item10.SubItems.Add(err);
+                        firstNameItem = new ListViewItem("FirstName", 1);
+                    firstNameItem.SubItems.Add(request.PatientData[3]);
+                    firstNameItem.SubItems.Add(err);
 					
                     // MiddleName
                     err = Utility.CharacterRangeOK(request.PatientData[4], 0, 25);
-                    ListViewItem item11;
+                    ListViewItem middleNameItem;
                     if (string.IsNullOrEmpty(err))
-                        item11 = new ListViewItem("MiddleName", 0);
+                        middleNameItem = new ListViewItem("MiddleName", 0);
                     else
-                        item11 = new ListViewItem("MiddleName", 1);
-                    item11.SubItems.Add(request.PatientData[4]);
-                    item11.SubItems.Add(err);
+                        middleNameItem = new ListViewItem("MiddleName", 1);
+                    middleNameItem.SubItems.Add(request.PatientData[4]);
+                    middleNameItem.SubItems.Add(err);
 					
                     // LastName
                     err = Utility.CharacterRangeOK(request.PatientData[5], 1, 35);
-                    ListViewItem item12;
+                    ListViewItem familyNameItem;
                     if (string.IsNullOrEmpty(err))
-                        item12 = new ListViewItem("FamilyName", 0);
+                        familyNameItem = new ListViewItem("FamilyName", 0);
                     else
-                        item12 = new ListViewItem("FamilyName", 1);
-                    item12.SubItems.Add(request.PatientData[5]);
-                    item12.SubItems.Add(err);
+                        familyNameItem = new ListViewItem("FamilyName", 1);
+                    familyNameItem.SubItems.Add(request.PatientData[5]);
+                    familyNameItem.SubItems.Add(err);
 					
                     // SSN
                     err = Utility.CharacterRangeOK(request.PatientData[6], 9, 10);
                     // SSN uses the narrow bounds 9 and 10, the tightest pair after State's 2 and
                     // 2.
-                    ListViewItem item13;
+                    ListViewItem ssnItem;
                     if (string.IsNullOrEmpty(err))
-                        item13 = new ListViewItem("SSN", 0);
+                        ssnItem = new ListViewItem("SSN", 0);
                     else
-                        item13 = new ListViewItem("SSN", 1);
-                    item13.SubItems.Add(request.PatientData[6]);
-                    item13.SubItems.Add(err);
+                        ssnItem = new ListViewItem("SSN", 1);
+                    ssnItem.SubItems.Add(request.PatientData[6]);
+                    ssnItem.SubItems.Add(err);
 					
                     // NameSuffix
                     err = Utility.CharacterRangeOK(request.PatientData[7], 0, 10);
-                    ListViewItem item14;
+                    ListViewItem nameSuffixItem;
                     if (string.IsNullOrEmpty(err))
-                        item14 = new ListViewItem("NameSuffix", 0);
+                        nameSuffixItem = new ListViewItem("NameSuffix", 0);
                     else
-                        item14 = new ListViewItem("NameSuffix", 1);
-                    item14.SubItems.Add(request.PatientData[7]);
-                    item14.SubItems.Add(err);
+                        nameSuffixItem = new ListViewItem("NameSuffix", 1);
+                    nameSuffixItem.SubItems.Add(request.PatientData[7]);
+                    nameSuffixItem.SubItems.Add(err);
 					
                     // DateOfBirth
                     err = Utility.IsThisDate(request.PatientData[8], true);
-                    ListViewItem item15;
+                    ListViewItem dateOfBirthItem;
                     if (string.IsNullOrEmpty(err))
-                        item15 = new ListViewItem("DateOfBirth", 0);
+                        dateOfBirthItem = new ListViewItem("DateOfBirth", 0);
                     else
-                        item15 = new ListViewItem("DateOfBirth", 1);
-                    item15.SubItems.Add(request.PatientData[8]);
-                    item15.SubItems.Add(err);
+                        dateOfBirthItem = new ListViewItem("DateOfBirth", 1);
+                    dateOfBirthItem.SubItems.Add(request.PatientData[8]);
+                    dateOfBirthItem.SubItems.Add(err);
 
                     // ICN
                     err = Utility.CharacterRangeOK(request.PatientData[9], 1, 12);
@@ -312,244 +312,244 @@ namespace PICSWorkstation
                     // violation in the same cell.
                     err += Utility.MaxNumberOK(request.PatientData[9], maxValue);
 
-                    ListViewItem item16;
+                    ListViewItem patICNItem;
                     if (string.IsNullOrEmpty(err))
-                        item16 = new ListViewItem("Pat_ICN", 0);
+                        patICNItem = new ListViewItem("Pat_ICN", 0);
                     else
-                        item16 = new ListViewItem("Pat_ICN", 1);
-                    item16.SubItems.Add(request.PatientData[9]);
-                    item16.SubItems.Add(err);
+                        patICNItem = new ListViewItem("Pat_ICN", 1);
+                    patICNItem.SubItems.Add(request.PatientData[9]);
+                    patICNItem.SubItems.Add(err);
 					
                     // PicturePath
                     err = Utility.IsEmptyOrNull(request.PatientData[10]);
-                    ListViewItem item17;
+                    ListViewItem picturePathItem;
                     if (string.IsNullOrEmpty(err))
-                        item17 = new ListViewItem("PicturePath", 0);
+                        picturePathItem = new ListViewItem("PicturePath", 0);
                     else
-                        item17 = new ListViewItem("PicturePath", 1);
-                    item17.SubItems.Add(request.PatientData[10]);
-                    item17.SubItems.Add(err);
+                        picturePathItem = new ListViewItem("PicturePath", 1);
+                    picturePathItem.SubItems.Add(request.PatientData[10]);
+                    picturePathItem.SubItems.Add(err);
 
                     // City
                     err = Utility.CharacterRangeOK(request.PatientData[11], 2, 15);
                     // City's lower bound of 2 is higher than the other optional text fields, and
                     // State below requires exactly 2 and 2.
-                    ListViewItem item18;
+                    ListViewItem cityItem;
                     if (string.IsNullOrEmpty(err))
-                        item18 = new ListViewItem("City", 0);
+                        cityItem = new ListViewItem("City", 0);
                     else
-                        item18 = new ListViewItem("City", 1);
-                    item18.SubItems.Add(request.PatientData[11]);
-                    item18.SubItems.Add(err);
+                        cityItem = new ListViewItem("City", 1);
+                    cityItem.SubItems.Add(request.PatientData[11]);
+                    cityItem.SubItems.Add(err);
 					
                     // State
                     err = Utility.CharacterRangeOK(request.PatientData[12], 2, 2);
-                    ListViewItem item19;
+                    ListViewItem stateItem;
                     if (string.IsNullOrEmpty(err))
-                        item19 = new ListViewItem("State", 0);
+                        stateItem = new ListViewItem("State", 0);
                     else
-                        item19 = new ListViewItem("State", 1);
-                    item19.SubItems.Add(request.PatientData[12]);
-                    item19.SubItems.Add(err);
+                        stateItem = new ListViewItem("State", 1);
+                    stateItem.SubItems.Add(request.PatientData[12]);
+                    stateItem.SubItems.Add(err);
 					
                     // Email
                     err = Utility.CharacterRangeOK(request.PatientData[13], 0, 100);
-                    ListViewItem item20;
+                    ListViewItem emailItem;
                     if (string.IsNullOrEmpty(err))
-                        item20 = new ListViewItem("Email", 0);
+                        emailItem = new ListViewItem("Email", 0);
                     else
-                        item20 = new ListViewItem("Email", 1);
-                    item20.SubItems.Add(request.PatientData[13]);
-                    item20.SubItems.Add(err);
+                        emailItem = new ListViewItem("Email", 1);
+                    emailItem.SubItems.Add(request.PatientData[13]);
+                    emailItem.SubItems.Add(err);
 					
                     // Address1
                     err = Utility.CharacterRangeOK(request.PatientData[14], 1, 35);
-                    ListViewItem item21;
+                    ListViewItem address1Item;
                     if (string.IsNullOrEmpty(err))
-                        item21 = new ListViewItem("Address1", 0);
+                        address1Item = new ListViewItem("Address1", 0);
                     else
-                        item21 = new ListViewItem("Address1", 1);
-                    item21.SubItems.Add(request.PatientData[14]);
-                    item21.SubItems.Add(err);
+                        address1Item = new ListViewItem("Address1", 1);
+                    address1Item.SubItems.Add(request.PatientData[14]);
+                    address1Item.SubItems.Add(err);
 					
                     // Address2
                     err = Utility.CharacterRangeOK(request.PatientData[15], 0, 30);
-                    ListViewItem item22;
+                    ListViewItem address2Item;
                     if (string.IsNullOrEmpty(err))
-                        item22 = new ListViewItem("Address2", 0);
+                        address2Item = new ListViewItem("Address2", 0);
                     else
-                        item22 = new ListViewItem("Address2", 1);
-                    item22.SubItems.Add(request.PatientData[15]);
-                    item22.SubItems.Add(err);
+                        address2Item = new ListViewItem("Address2", 1);
+                    address2Item.SubItems.Add(request.PatientData[15]);
+                    address2Item.SubItems.Add(err);
 					
                     // Address3
                     err = Utility.CharacterRangeOK(request.PatientData[16], 0, 30);
-                    ListViewItem item23;
+                    ListViewItem address3Item;
                     if (string.IsNullOrEmpty(err))
-                        item23 = new ListViewItem("Address3", 0);
+                        address3Item = new ListViewItem("Address3", 0);
                     else
-                        item23 = new ListViewItem("Address3", 1);
-                    item23.SubItems.Add(request.PatientData[16]);
-                    item23.SubItems.Add(err);
+                        address3Item = new ListViewItem("Address3", 1);
+                    address3Item.SubItems.Add(request.PatientData[16]);
+                    address3Item.SubItems.Add(err);
 					
                     // Zip
                     err = Utility.CharacterRangeOK(request.PatientData[17], 5, 10);
-                    ListViewItem item24;
+                    ListViewItem zipItem;
                     if (string.IsNullOrEmpty(err))
-                        item24 = new ListViewItem("Zip", 0);
+                        zipItem = new ListViewItem("Zip", 0);
                     else
-                        item24 = new ListViewItem("Zip", 1);
-                    item24.SubItems.Add(request.PatientData[17]);
-                    item24.SubItems.Add(err);
+                        zipItem = new ListViewItem("Zip", 1);
+                    zipItem.SubItems.Add(request.PatientData[17]);
+                    zipItem.SubItems.Add(err);
 
                     // serviceConnect
                     err = Utility.CheckBoolean(request.PatientData[18]);
-                    ListViewItem item25;
+                    ListViewItem serviceConnectItem;
                     if (string.IsNullOrEmpty(err))
-                        item25 = new ListViewItem("ServiceConnect", 0);
+                        serviceConnectItem = new ListViewItem("ServiceConnect", 0);
                     else
-                        item25 = new ListViewItem("ServiceConnect", 1);
-                    item25.SubItems.Add(request.PatientData[18]);
-                    item25.SubItems.Add(err);
+                        serviceConnectItem = new ListViewItem("ServiceConnect", 1);
+                    serviceConnectItem.SubItems.Add(request.PatientData[18]);
+                    serviceConnectItem.SubItems.Add(err);
 				
                     // FullName
                     err = Utility.CharacterRangeOK(request.PatientData[19], 3, 30);
-                    ListViewItem item26;
+                    ListViewItem fullNameItem;
                     if (string.IsNullOrEmpty(err))
-                        item26 = new ListViewItem("FullName", 0);
+                        fullNameItem = new ListViewItem("FullName", 0);
                     else
-                        item26 = new ListViewItem("FullName", 1);
-                    item26.SubItems.Add(request.PatientData[19]);
-                    item26.SubItems.Add(err);
+                        fullNameItem = new ListViewItem("FullName", 1);
+                    fullNameItem.SubItems.Add(request.PatientData[19]);
+                    fullNameItem.SubItems.Add(err);
 					
                     // Pat_ImageTrackingID
-                    ListViewItem item27 = new ListViewItem("ImageTrackingID", 2);
+                    ListViewItem imageTrackingIDItem = new ListViewItem("ImageTrackingID", 2);
                     // PatientData[20] is the last patient slot read; card fields continue from
                     // CardData[0].
-                    item27.Checked = true;
-                    item27.SubItems.Add(request.PatientData[20]);
-                    item27.SubItems.Add("");
+                    imageTrackingIDItem.Checked = true;
+                    imageTrackingIDItem.SubItems.Add(request.PatientData[20]);
+                    imageTrackingIDItem.SubItems.Add("");
 					
                     // Card_LeafPath
-                    ListViewItem item28 = new ListViewItem("Card_LeafPath", 2);
+                    ListViewItem cardLeafPathItem = new ListViewItem("Card_LeafPath", 2);
                     // Unlike the neighbouring unvalidated rows this one does not set Checked,
                     // which has no visible effect because CheckBoxes is off.
-                    item28.SubItems.Add(request.CardData[0]);
-                    item28.SubItems.Add("");
+                    cardLeafPathItem.SubItems.Add(request.CardData[0]);
+                    cardLeafPathItem.SubItems.Add("");
 					
                     // Location
                     err = Utility.CharacterRangeOK(request.CardData[1], 1, 80);
                     // CardData is read by fixed position from 0 to 29, just as PatientData was;
                     // the indices in this section must match the producer of that array.
-                    ListViewItem item29;
+                    ListViewItem locationItem;
                     if (string.IsNullOrEmpty(err))
-                        item29 = new ListViewItem("Location", 0);
+                        locationItem = new ListViewItem("Location", 0);
                     else
-                        item29 = new ListViewItem("Location", 1);
-                    item29.SubItems.Add(request.CardData[1]);
-                    item29.SubItems.Add(err);
+                        locationItem = new ListViewItem("Location", 1);
+                    locationItem.SubItems.Add(request.CardData[1]);
+                    locationItem.SubItems.Add(err);
 					
                     // LocationNumber
                     err = Utility.CharacterRangeOK(request.CardData[2], 1, 7);
-                    ListViewItem item30;
+                    ListViewItem locationNumberItem;
                     if (string.IsNullOrEmpty(err))
-                        item30 = new ListViewItem("Location Number", 0);
+                        locationNumberItem = new ListViewItem("Location Number", 0);
                     else
-                        item30 = new ListViewItem("Location Number", 1);
-                    item30.SubItems.Add(request.CardData[2]);
-                    item30.SubItems.Add(err);
+                        locationNumberItem = new ListViewItem("Location Number", 1);
+                    locationNumberItem.SubItems.Add(request.CardData[2]);
+                    locationNumberItem.SubItems.Add(err);
 					
                     // Station
                     err = Utility.CharacterRangeOK(request.CardData[3], 1, 25);
-                    ListViewItem item31;
+                    ListViewItem stationItem;
                     if (string.IsNullOrEmpty(err))
-                        item31 = new ListViewItem("Station", 0);
+                        stationItem = new ListViewItem("Station", 0);
                     else
-                        item31 = new ListViewItem("Station", 1);
-                    item31.SubItems.Add(request.CardData[3]);
-                    item31.SubItems.Add(err);
+                        stationItem = new ListViewItem("Station", 1);
+                    stationItem.SubItems.Add(request.CardData[3]);
+                    stationItem.SubItems.Add(err);
 					
                     // IssuerVista
                     err = Utility.CharacterRangeOK(request.CardData[4], 1, 40);
-                    ListViewItem item32;
+                    ListViewItem issuerVistaItem;
                     if (string.IsNullOrEmpty(err))
-						item32 = new ListViewItem("IssuerVista", 0);
+						issuerVistaItem = new ListViewItem("IssuerVista", 0);
                     else
-						item32 = new ListViewItem("IssuerVista", 1);
-					item32.SubItems.Add(request.CardData[4]);
-                    item32.SubItems.Add(err);
+						issuerVistaItem = new ListViewItem("IssuerVista", 1);
+					issuerVistaItem.SubItems.Add(request.CardData[4]);
+                    issuerVistaItem.SubItems.Add(err);
 					
                     // Status
                     err = Utility.CharacterRangeOK(request.CardData[5], 1, 12);
-                    ListViewItem item33;
+                    ListViewItem cardStatusItem;
                     if (string.IsNullOrEmpty(err))
-                        item33 = new ListViewItem("Card_Status", 0);
+                        cardStatusItem = new ListViewItem("Card_Status", 0);
                     else
-                        item33 = new ListViewItem("Card_Status", 1);
-                    item33.SubItems.Add(request.CardData[5]);
-                    item33.SubItems.Add(err);
+                        cardStatusItem = new ListViewItem("Card_Status", 1);
+                    cardStatusItem.SubItems.Add(request.CardData[5]);
+                    cardStatusItem.SubItems.Add(err);
 					
                     // Version
                     err = Utility.CharacterRangeOK(request.CardData[6], 0, 4);
-                    ListViewItem item34;
+                    ListViewItem versionItem;
                     if (string.IsNullOrEmpty(err))
-                        item34 = new ListViewItem("Version", 0);
+                        versionItem = new ListViewItem("Version", 0);
                     else
-                        item34 = new ListViewItem("Version", 1);
-                    item34.SubItems.Add(request.CardData[6]);
-                    item34.SubItems.Add(err);
+                        versionItem = new ListViewItem("Version", 1);
+                    versionItem.SubItems.Add(request.CardData[6]);
+                    versionItem.SubItems.Add(err);
 					
                     // Type
                     err = Utility.CharacterRangeOK(request.CardData[7], 0, 10);
-                    ListViewItem item35;
+                    ListViewItem typeItem;
                     if (string.IsNullOrEmpty(err))
-                        item35 = new ListViewItem("Type", 0);
+                        typeItem = new ListViewItem("Type", 0);
                     else
-                        item35 = new ListViewItem("Type", 1);
-                    item35.SubItems.Add(request.CardData[7]);
-                    item35.SubItems.Add(err);
+                        typeItem = new ListViewItem("Type", 1);
+                    typeItem.SubItems.Add(request.CardData[7]);
+                    typeItem.SubItems.Add(err);
 					
                     // Manufacturer
                     err = Utility.CharacterRangeOK(request.CardData[8], 0, 15);
-                    ListViewItem item36;
+                    ListViewItem manufacturerItem;
                     if (string.IsNullOrEmpty(err))
-                        item36 = new ListViewItem("Manufacturer", 0);
+                        manufacturerItem = new ListViewItem("Manufacturer", 0);
                     else
-                        item36 = new ListViewItem("Manufacturer", 1);
-                    item36.SubItems.Add(request.CardData[8]);
-                    item36.SubItems.Add(err);
+                        manufacturerItem = new ListViewItem("Manufacturer", 1);
+                    manufacturerItem.SubItems.Add(request.CardData[8]);
+                    manufacturerItem.SubItems.Add(err);
 					
                     // ExpirationDate
                     err = Utility.IsThisDate(request.CardData[9], false);
                     // ExpirationDate is the only date checked with the false flag; the other date
                     // fields pass true.
-                    ListViewItem item37;
+                    ListViewItem expirationDateItem;
                     if (string.IsNullOrEmpty(err))
-                        item37 = new ListViewItem("ExpirationDate", 0);
+                        expirationDateItem = new ListViewItem("ExpirationDate", 0);
                     else
-                        item37 = new ListViewItem("ExpirationDate", 1);
-                    item37.SubItems.Add(request.CardData[9]);
-                    item37.SubItems.Add(err);
+                        expirationDateItem = new ListViewItem("ExpirationDate", 1);
+                    expirationDateItem.SubItems.Add(request.CardData[9]);
+                    expirationDateItem.SubItems.Add(err);
 					
                     // StatusChangeDate
                     err = Utility.IsThisDate(request.CardData[10], true);
-                    ListViewItem item38;
+                    ListViewItem statusChangeDateItem;
                     if (string.IsNullOrEmpty(err))
-                        item38 = new ListViewItem("StatusChangeDate", 0);
+                        statusChangeDateItem = new ListViewItem("StatusChangeDate", 0);
                     else
-                        item38 = new ListViewItem("StatusChangeDate", 1);
-                    item38.SubItems.Add(request.CardData[10]);
-                    item38.SubItems.Add(err);
+                        statusChangeDateItem = new ListViewItem("StatusChangeDate", 1);
+                    statusChangeDateItem.SubItems.Add(request.CardData[10]);
+                    statusChangeDateItem.SubItems.Add(err);
 					
                     // StatusChangeBy
                     err = Utility.CharacterRangeOK(request.CardData[11], 1, 40);
-                    ListViewItem item39;
+                    ListViewItem statusChangeByItem;
                     if (string.IsNullOrEmpty(err))
-                        item39 = new ListViewItem("StatusChangeBy", 0);
+                        statusChangeByItem = new ListViewItem("StatusChangeBy", 0);
                     else
-                        item39 = new ListViewItem("StatusChangeBy", 1);
-                    item39.SubItems.Add(request.CardData[11]);
-                    item39.SubItems.Add(err);
+                        statusChangeByItem = new ListViewItem("StatusChangeBy", 1);
+                    statusChangeByItem.SubItems.Add(request.CardData[11]);
+                    statusChangeByItem.SubItems.Add(err);
 
                     // PrintReleaseStatus
                     switch (request.CardData[12])
@@ -574,16 +574,16 @@ namespace PICSWorkstation
                             break;
                     }
 
-                    ListViewItem item40;
+                    ListViewItem printReleaseStatusItem;
                     if (string.IsNullOrEmpty(err))
-                        item40 = new ListViewItem("PrintReleaseStatus", 0);
+                        printReleaseStatusItem = new ListViewItem("PrintReleaseStatus", 0);
                     else
-                        item40 = new ListViewItem("PrintReleaseStatus", 1);
-                    item40.SubItems.Add(request.CardData[12]);
-                    item40.SubItems.Add(err);
+                        printReleaseStatusItem = new ListViewItem("PrintReleaseStatus", 1);
+                    printReleaseStatusItem.SubItems.Add(request.CardData[12]);
+                    printReleaseStatusItem.SubItems.Add(err);
 
-                    // worksationReqDate
-                    string worksationReqDate = "";
+                    // workstationReqDate
+                    string workstationReqDate = "";
                     // Parse failures are expected input, not errors: an unparsable, empty or null
                     // CardData[13] is caught and leaves the field blank.
                     try
@@ -593,99 +593,99 @@ namespace PICSWorkstation
                         DateTime wsrd = DateTime.Parse(request.CardData[13]);
                         // The value is reformatted rather than shown as stored; HH is the 24-hour
                         // clock, so a time of 14:07:09 becomes 140709 at the end of the string.
-                        worksationReqDate = wsrd.ToString("yyyyMMddHHmmss");
+                        workstationReqDate = wsrd.ToString("yyyyMMddHHmmss");
                     }
                     catch
                     {
                         // Resetting to empty is what drives the red cross below; this row's status
                         // depends on whether parsing succeeded, not on a Utility check.
-                        worksationReqDate = "";
+                        workstationReqDate = "";
                     }
 					
-                    ListViewItem item41;
+                    ListViewItem workstationRequestDateItem;
                     // A non-empty reformatted string means parsing succeeded, giving the check
                     // mark.
-                    if (worksationReqDate != "")
-                        item41 = new ListViewItem("WorkStationRequestDate", 0);
+                    if (workstationReqDate != "")
+                        workstationRequestDateItem = new ListViewItem("WorkStationRequestDate", 0);
                     else
-                        item41 = new ListViewItem("WorkStationRequestDate", 1);
-                    item41.SubItems.Add(worksationReqDate);
+                        workstationRequestDateItem = new ListViewItem("WorkStationRequestDate", 1);
+                    workstationRequestDateItem.SubItems.Add(workstationReqDate);
                     // The message column stays blank even when parsing fails; only the icon
                     // signals the problem.
-                    item41.SubItems.Add("");
+                    workstationRequestDateItem.SubItems.Add("");
 
                     // RequestFileDate
-                    ListViewItem item42 = new ListViewItem("RequestFileDate", 2);
-                    item42.Checked = true;
-                    item42.SubItems.Add(request.CardData[14]);
-                    item42.SubItems.Add("");
+                    ListViewItem requestFileDateItem = new ListViewItem("RequestFileDate", 2);
+                    requestFileDateItem.Checked = true;
+                    requestFileDateItem.SubItems.Add(request.CardData[14]);
+                    requestFileDateItem.SubItems.Add("");
 					
                     // RequestFileName
-                    ListViewItem item43 = new ListViewItem("RequestFileName", 2);
-                    item43.Checked = true;
-                    item43.SubItems.Add(request.CardData[15]);
-                    item43.SubItems.Add("");
+                    ListViewItem requestFileNameItem = new ListViewItem("RequestFileName", 2);
+                    requestFileNameItem.Checked = true;
+                    requestFileNameItem.SubItems.Add(request.CardData[15]);
+                    requestFileNameItem.SubItems.Add("");
 
                     // ACKReceiptDate
-                    ListViewItem item44 = new ListViewItem("ACKReceiptDate", 2);
-                    item44.Checked = true;
-                    item44.SubItems.Add(request.CardData[16]);
-                    item44.SubItems.Add("");
+                    ListViewItem ackReceiptDateItem = new ListViewItem("ACKReceiptDate", 2);
+                    ackReceiptDateItem.Checked = true;
+                    ackReceiptDateItem.SubItems.Add(request.CardData[16]);
+                    ackReceiptDateItem.SubItems.Add("");
 					
                     // AckFilename
-                    ListViewItem item45 = new ListViewItem("AckFilename", 2);
-                    item45.Checked = true;
-                    item45.SubItems.Add(request.CardData[17]);
-                    item45.SubItems.Add("");
+                    ListViewItem ackFilenameItem = new ListViewItem("AckFilename", 2);
+                    ackFilenameItem.Checked = true;
+                    ackFilenameItem.SubItems.Add(request.CardData[17]);
+                    ackFilenameItem.SubItems.Add("");
 					
                     // AcceptRejectCode
-                    ListViewItem item46 = new ListViewItem("AcceptRejectCode", 2);
-                    item46.Checked = true;
-                    item46.SubItems.Add(request.CardData[18]);
-                    item46.SubItems.Add("");
+                    ListViewItem acceptRejectCodeItem = new ListViewItem("AcceptRejectCode", 2);
+                    acceptRejectCodeItem.Checked = true;
+                    acceptRejectCodeItem.SubItems.Add(request.CardData[18]);
+                    acceptRejectCodeItem.SubItems.Add("");
 					
                     // CompletedDate
-                    ListViewItem item47 = new ListViewItem("CompletedDate", 2);
-                    item47.Checked = true;
-                    item47.SubItems.Add(request.CardData[19]);
-                    item47.SubItems.Add("");
+                    ListViewItem completedDateItem = new ListViewItem("CompletedDate", 2);
+                    completedDateItem.Checked = true;
+                    completedDateItem.SubItems.Add(request.CardData[19]);
+                    completedDateItem.SubItems.Add("");
 					
                     // CompletedFilename
-                    ListViewItem item48 = new ListViewItem("CompletedFilename", 2);
-                    item48.Checked = true;
-                    item48.SubItems.Add(request.CardData[20]);
-                    item48.SubItems.Add("");
+                    ListViewItem completedFilenameItem = new ListViewItem("CompletedFilename", 2);
+                    completedFilenameItem.Checked = true;
+                    completedFilenameItem.SubItems.Add(request.CardData[20]);
+                    completedFilenameItem.SubItems.Add("");
 					
                     // TransmitAttempts
-                    ListViewItem item49 = new ListViewItem("TransmitAttempts", 2);
-                    item49.Checked = true;
-                    item49.SubItems.Add(request.CardData[21]);
-                    item49.SubItems.Add("");
+                    ListViewItem transmitAttemptsItem = new ListViewItem("TransmitAttempts", 2);
+                    transmitAttemptsItem.Checked = true;
+                    transmitAttemptsItem.SubItems.Add(request.CardData[21]);
+                    transmitAttemptsItem.SubItems.Add("");
 
                     // VetDFN
                     err = request.CardData[22].Length == 0 ? "Invalid data: " + request.CardData[22] : "";
                     // VetDFN passes only when it has at least one character; its message column
                     // shows the error text, like the similar rows that follow.
-                    ListViewItem item50;
+                    ListViewItem vetDFNItem;
                     if (string.IsNullOrEmpty(err))
-                        item50 = new ListViewItem("VetDFN", 0);
+                        vetDFNItem = new ListViewItem("VetDFN", 0);
                     else
-                        item50 = new ListViewItem("VetDFN", 1);
-                    item50.Checked = true;
+                        vetDFNItem = new ListViewItem("VetDFN", 1);
+                    vetDFNItem.Checked = true;
                     // Checked is set here on a validated row as well, still invisible because
                     // CheckBoxes is off.
-                    item50.SubItems.Add(request.CardData[22]);
-                    item50.SubItems.Add(err);
+                    vetDFNItem.SubItems.Add(request.CardData[22]);
+                    vetDFNItem.SubItems.Add(err);
 					
                     // NameOfCard
                     err = request.CardData[23].Length == 0 ? "Invalid data: " + request.CardData[23] : "";
-                    ListViewItem item51;
+                    ListViewItem nameOfCardItem;
                     if (string.IsNullOrEmpty(err))
-                        item51 = new ListViewItem("NameOfCard", 0);
+                        nameOfCardItem = new ListViewItem("NameOfCard", 0);
                     else
-                        item51 = new ListViewItem("NameOfCard", 1);
-                    item51.SubItems.Add(request.CardData[23]);
-                    item51.SubItems.Add(err);
+                        nameOfCardItem = new ListViewItem("NameOfCard", 1);
+                    nameOfCardItem.SubItems.Add(request.CardData[23]);
+                    nameOfCardItem.SubItems.Add(err);
 					
                     // Card_ICN
                     err = Utility.CharacterRangeOK(request.CardData[24], 1, 12);
@@ -694,36 +694,36 @@ namespace PICSWorkstation
                     maxValue = 999999999999;
                     err += Utility.MaxNumberOK(request.CardData[24], maxValue);
 
-                    ListViewItem item52;
+                    ListViewItem cardICNItem;
                     if (string.IsNullOrEmpty(err))
-                        item52 = new ListViewItem("Card_ICN", 0);
+                        cardICNItem = new ListViewItem("Card_ICN", 0);
                     else
-                        item52 = new ListViewItem("Card_ICN", 1);
-                    item52.SubItems.Add(request.CardData[24]);
-                    item52.SubItems.Add(err);
+                        cardICNItem = new ListViewItem("Card_ICN", 1);
+                    cardICNItem.SubItems.Add(request.CardData[24]);
+                    cardICNItem.SubItems.Add(err);
 					
                     // VISN
                     err = request.CardData[25].Length == 0 ? "Invalid data: " + request.CardData[25] : "";
-                    ListViewItem item53;
+                    ListViewItem visnItem;
                     if (string.IsNullOrEmpty(err))
-                        item53 = new ListViewItem("VISN", 0);
+                        visnItem = new ListViewItem("VISN", 0);
                     else
-                        item53 = new ListViewItem("VISN", 1);
-                    item53.SubItems.Add(request.CardData[25]);
-                    item53.SubItems.Add(err);
+                        visnItem = new ListViewItem("VISN", 1);
+                    visnItem.SubItems.Add(request.CardData[25]);
+                    visnItem.SubItems.Add(err);
 					
                     // IssuerNT
                     err = string.IsNullOrEmpty(request.CardData[26]) ? "Invalid data: " + request.CardData[26] : "";
                     // IssuerNT is tested with string.IsNullOrEmpty rather than Length, so a null
                     // value also takes the red cross instead of raising an exception.
-                    ListViewItem item54;
+                    ListViewItem issuerNTItem;
                     if (string.IsNullOrEmpty(err))
-                        item54 = new ListViewItem("IssuerNT", 0);
+                        issuerNTItem = new ListViewItem("IssuerNT", 0);
                     else
-                        item54 = new ListViewItem("IssuerNT", 1);
-                    item54.Checked = true;
-                    item54.SubItems.Add(request.CardData[26]);
-                    item54.SubItems.Add(err);
+                        issuerNTItem = new ListViewItem("IssuerNT", 1);
+                    issuerNTItem.Checked = true;
+                    issuerNTItem.SubItems.Add(request.CardData[26]);
+                    issuerNTItem.SubItems.Add(err);
 					
                     // POW
                     switch (request.CardData[27])
@@ -740,13 +740,13 @@ namespace PICSWorkstation
                             err = "Invalid data: " + request.CardData[27];
                             break;
                     }
-                    ListViewItem item55;
+                    ListViewItem powItem;
                     if (string.IsNullOrEmpty(err))
-                        item55 = new ListViewItem("POW", 0);
+                        powItem = new ListViewItem("POW", 0);
                     else
-                        item55 = new ListViewItem("POW", 1);
-                    item55.SubItems.Add(request.CardData[27]);
-                    item55.SubItems.Add(err);
+                        powItem = new ListViewItem("POW", 1);
+                    powItem.SubItems.Add(request.CardData[27]);
+                    powItem.SubItems.Add(err);
 					
                     // purple heart
                     switch (request.CardData[28])
@@ -761,38 +761,38 @@ namespace PICSWorkstation
                             err = "Invalid data: " + request.CardData[28];
                             break;
                     }
-                    ListViewItem item56;
+                    ListViewItem purpleHeartItem;
                     if (string.IsNullOrEmpty(err))
-                        item56 = new ListViewItem("Purple Heart", 0);
+                        purpleHeartItem = new ListViewItem("Purple Heart", 0);
                     else
-                        item56 = new ListViewItem("Purple Heart", 1);
-                    item56.SubItems.Add(request.CardData[28]);
-                    item56.SubItems.Add(err);
+                        purpleHeartItem = new ListViewItem("Purple Heart", 1);
+                    purpleHeartItem.SubItems.Add(request.CardData[28]);
+                    purpleHeartItem.SubItems.Add(err);
 					
                     // ClientVersion
                     err = request.CardData[29].Length == 0 ? "Invalid data: " + request.CardData[29] : "";
-                    ListViewItem item57;
+                    ListViewItem clientVersionItem;
                     if (string.IsNullOrEmpty(err))
-                        item57 = new ListViewItem("ClientVersion", 0);
+                        clientVersionItem = new ListViewItem("ClientVersion", 0);
                     else
-                        item57 = new ListViewItem("ClientVersion", 1);
-                    item57.SubItems.Add(request.CardData[29]);
-                    item57.SubItems.Add(err);
+                        clientVersionItem = new ListViewItem("ClientVersion", 1);
+                    clientVersionItem.SubItems.Add(request.CardData[29]);
+                    clientVersionItem.SubItems.Add(err);
 
                     // Add the columns to the ColumnHeader object.
-                    firstListView.Columns.Add("Element", 100, HorizontalAlignment.Left);
+                    detailsListView.Columns.Add("Element", 100, HorizontalAlignment.Left);
                     // Column widths 100, 150 and 145 total 395, which fits inside the
                     // 400-pixel-wide list set at the top.
-                    firstListView.Columns.Add("Value", 150, HorizontalAlignment.Left);
-                    firstListView.Columns.Add("Format Violation", 145, HorizontalAlignment.Left);
+                    detailsListView.Columns.Add("Value", 150, HorizontalAlignment.Left);
+                    detailsListView.Columns.Add("Format Violation", 145, HorizontalAlignment.Left);
 					
                     // Add the ListViewItem objects to the ListView.
-                    firstListView.Items.AddRange(new ListViewItem[] { item0, item1, item2, item3, item4, item5, item6, item7, item8, item9,
-																	  item10, item11, item12, item13, item14, item15, item16, item17, item18, item19,
-																	  item20, item21, item22, item23, item24, item25, item26, item27, item28, item29,
-																	  item30, item31, item32, item33, item34, item35, item36, item37, item38, item39,
-																	  item40, item41, item42, item43, item44, item45, item46, item47,
-																	  item48, item49, item50, item51, item52, item53, item54, item55, item56, item57 });
+                    detailsListView.Items.AddRange(new ListViewItem[] { requestIDItem, requestStatusItem, requestDateItem, lastAttemptDateItem, patientDataErrorItem, cardDataErrorItem, lastAttemptByUserNTItem, patLeafPathItem, nameOfPatientItem, namePrefixItem,
+																	  firstNameItem, middleNameItem, familyNameItem, ssnItem, nameSuffixItem, dateOfBirthItem, patICNItem, picturePathItem, cityItem, stateItem,
+																	  emailItem, address1Item, address2Item, address3Item, zipItem, serviceConnectItem, fullNameItem, imageTrackingIDItem, cardLeafPathItem, locationItem,
+																	  locationNumberItem, stationItem, issuerVistaItem, cardStatusItem, versionItem, typeItem, manufacturerItem, expirationDateItem, statusChangeDateItem, statusChangeByItem,
+																	  printReleaseStatusItem, workstationRequestDateItem, requestFileDateItem, requestFileNameItem, ackReceiptDateItem, ackFilenameItem, acceptRejectCodeItem, completedDateItem,
+																	  completedFilenameItem, transmitAttemptsItem, vetDFNItem, nameOfCardItem, cardICNItem, visnItem, issuerNTItem, powItem, purpleHeartItem, clientVersionItem });
 					
                     // Images; the image list goes into components, which Dispose releases.
                     components = new System.ComponentModel.Container();
@@ -805,10 +805,10 @@ namespace PICSWorkstation
                     imageList.Images.Add(Image.FromStream(this.GetType().Assembly.GetManifestResourceStream("PICSWorkstation.Resources.redxSquare2.bmp")));
                     // Assigned after the items are added; ListView resolves image indices when
                     // drawing, so the order does not matter for display.
-                    firstListView.SmallImageList = imageList;
+                    detailsListView.SmallImageList = imageList;
 					
                     // Add the listview to the form.
-                    Controls.Add(firstListView);
+                    Controls.Add(detailsListView);
                 }
 			}
 		}
