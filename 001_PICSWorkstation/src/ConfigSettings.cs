@@ -552,7 +552,7 @@ namespace PICSWorkstation
             {
                 // The stored Server value is converted to a string and returned as it is; a missing
                 // value gives an empty string.
-                serverName = Convert.ToString(((RegistryKey)softwareVista).GetValue("Server"));
+                serverName = Convert.ToString(softwareVista.GetValue("Server"));
             }
 
             // The opened key is closed only when it was actually opened, which releases its
