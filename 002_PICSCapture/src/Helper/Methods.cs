@@ -89,7 +89,7 @@ namespace PICSCapture.Helper
             // The source is stretched to exactly nWidth by nHeight without keeping its aspect
             // ratio, and the caller owns the returned Bitmap.
             Bitmap result = new Bitmap(nWidth, nHeight);
-            using (Graphics g = Graphics.FromImage((System.Drawing.Image)result))
+            using (Graphics g = Graphics.FromImage(result))
                 g.DrawImage(b, 0, 0, nWidth, nHeight);
             return result;
         }

@@ -651,28 +651,28 @@ namespace ImageTools
 			{
 				System.Drawing.Rectangle bounds = ImageBounds;
 
-				// The direction holds the sign of anchor minus pointer, so subtracting index times
+				// The direction holds the sign of anchor minus pointer, so subtracting side times
 				// direction steps from the anchor toward the pointer.
 				System.Drawing.Point direction = GetDirection(point);
 				int widthDist = System.Math.Abs(_selectionStart.X - point.X);
 				int heightDist = System.Math.Abs(_selectionStart.Y - point.Y);
 
-				int index = (widthDist<heightDist)?widthDist:heightDist;
+				int side = (widthDist<heightDist)?widthDist:heightDist;
 
 				if (point.X > bounds.Right)
-					index = (bounds.Right - _selectionStart.X)<index?(bounds.Right - _selectionStart.X):index;
+					side = (bounds.Right - _selectionStart.X)<side?(bounds.Right - _selectionStart.X):side;
 				else if (bounds.Left > point.X)
-					index = (_selectionStart.X - bounds.Left)<index?(_selectionStart.X - bounds.Left):index;
+					side = (_selectionStart.X - bounds.Left)<side?(_selectionStart.X - bounds.Left):side;
 
 
 				if (point.Y > bounds.Bottom)
-					index = (bounds.Bottom - _selectionStart.Y)<index?(bounds.Bottom - _selectionStart.Y):index;
+					side = (bounds.Bottom - _selectionStart.Y)<side?(bounds.Bottom - _selectionStart.Y):side;
 				else if (bounds.Top > point.Y)
-					index = (_selectionStart.Y - bounds.Top)<index?(_selectionStart.Y - bounds.Top):index;
+					side = (_selectionStart.Y - bounds.Top)<side?(_selectionStart.Y - bounds.Top):side;
   			
 
-				point.X = _selectionStart.X - index*direction.X; 
-				point.Y = _selectionStart.Y - index*direction.Y;              
+				point.X = _selectionStart.X - side*direction.X; 
+				point.Y = _selectionStart.Y - side*direction.Y;              
 			}  
 			return point;
 		}
@@ -692,8 +692,7 @@ namespace ImageTools
         {
             if (this.HasSelection)
             {
-                System.Drawing.Point pt = point;
-                pt = GetBoundCheckedPoint(pt);
+                System.Drawing.Point pt = GetBoundCheckedPoint(point);
                 System.Drawing.Rectangle rect = this.ImageBounds;
 
                 int x = 0;
@@ -706,16 +705,16 @@ namespace ImageTools
                     x = System.Math.Abs(pt.X - _selectionStart.X);
                     y = System.Math.Abs(pt.X - _selectionStart.X);
 
-                    pt.X = _selectionStart.X + ((int)direction.X) * x;
-                    pt.Y = _selectionStart.Y + ((int)direction.Y) * y;
+                    pt.X = _selectionStart.X + direction.X * x;
+                    pt.Y = _selectionStart.Y + direction.Y * y;
                 }
                 else if (System.Math.Abs(pt.X - _selectionStart.X) <= System.Math.Abs(pt.Y - _selectionStart.Y))
                 {
                     x = System.Math.Abs(pt.Y - _selectionStart.Y);
                     y = System.Math.Abs(pt.Y - _selectionStart.Y);
 
-                    pt.X = _selectionStart.X + ((int)direction.X) * x;
-                    pt.Y = _selectionStart.Y + ((int)direction.Y) * y;
+                    pt.X = _selectionStart.X + direction.X * x;
+                    pt.Y = _selectionStart.Y + direction.Y * y;
                 }
                 point = pt;
             }

@@ -127,7 +127,7 @@ namespace PICSCapture
             this.cmbFlashOptions.Name = "cmbFlashOptions";
             this.cmbFlashOptions.Size = new System.Drawing.Size(86, 21);
             this.cmbFlashOptions.TabIndex = 2;
-            this.cmbFlashOptions.SelectedIndexChanged += new System.EventHandler(this.comboBox1_SelectedIndexChanged);
+            this.cmbFlashOptions.SelectedIndexChanged += new System.EventHandler(this.cmbFlashOptions_SelectedIndexChanged);
             // 
             // gbBrightness
             // 
@@ -397,7 +397,7 @@ namespace PICSCapture
             this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Picture Wizard";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.PictureWizard_Load);
             this.HelpButtonClicked += new System.ComponentModel.CancelEventHandler(this.PictureWizard_HelpButtonClicked);
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.PictureWizard_FormClosed);
             ((System.ComponentModel.ISupportInitialize)(this.pbVideoImage)).EndInit();

@@ -61,8 +61,8 @@ namespace PICSCapture
             pbCroppedImage.Image = null;
 
             // Alpha 75 makes the 3-pixel selection outline a translucent purple over the photo.
-            SolidBrush selExtrusionBrush = new SolidBrush(Color.FromArgb(75, 192, 0, 192));
-            Pen p = new Pen(selExtrusionBrush);
+            SolidBrush selectionBrush = new SolidBrush(Color.FromArgb(75, 192, 0, 192));
+            Pen p = new Pen(selectionBrush);
             p.Width = 3;
             this.pbCapturedImage.SelectionPen = p;
         }
@@ -245,8 +245,7 @@ namespace PICSCapture
                     if ((m_camera == null) || (!m_camera.DeviceExists()))
                     {
                         ConstructorInfo ci = cameraType.GetConstructor(Type.EmptyTypes);
-                        object o = ci.Invoke(null);
-                        CameraBase cb = o as CameraBase;
+                        CameraBase cb = ci.Invoke(null) as CameraBase;
                         if (cb != null)
                         {
                             m_camera = cb;
@@ -260,7 +259,7 @@ namespace PICSCapture
         /// Refuses to open unless Initialize succeeded. It shows only the controls the camera
         /// supports, starts live video into pbVideoImage and opens the first step.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void PictureWizard_Load(object sender, EventArgs e)
         {
             if (m_formInitialized == false)
             {
@@ -555,7 +554,7 @@ namespace PICSCapture
         /// <summary>
         /// Guards against -1, which occurs when the list is cleared or a saved option is not found.
         /// </summary>
-        private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        private void cmbFlashOptions_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (cmbFlashOptions.SelectedIndex > -1)
             {

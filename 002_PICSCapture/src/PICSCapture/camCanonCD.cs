@@ -627,9 +627,9 @@ namespace PICSCapture
                     ThrowCameraException("Camera does not support remote release.");
                 }
 
-                // The size passed is 32, the value of cdATTRIB_ARCHIVE, which fits inside the
-                // 64-byte buffer; the name is then read as a null-terminated ANSI string.
-                bufsize = cdATTRIB_ARCHIVE;
+                // The size passed is 32, which fits inside the 64-byte buffer; the name is then
+                // read as a null-terminated ANSI string.
+                bufsize = 32;
                 if (CDGetDevicePropertyData(
                         m_sourceHandle,
                         cdDEVICE_PROP_MODEL_NAME,
@@ -666,11 +666,11 @@ namespace PICSCapture
                     ThrowCameraException("Can't set the release mode type.");
                 }
 
-                uint tmp = 0;
+                uint maxZoomPos = 0;
                 // The first out value is discarded; m_maxZoomValue receives the value in the
                 // pMaxOpticalZoomPos slot of the declaration. On failure the zero maximum marks
                 // zoom as unsupported.
-                if (CDGetMaximumZoomPos(m_sourceHandle, ref tmp, ref m_maxZoomValue) != 0)
+                if (CDGetMaximumZoomPos(m_sourceHandle, ref maxZoomPos, ref m_maxZoomValue) != 0)
                 {
                     m_maxZoomValue = 0;
                 }
@@ -1192,14 +1192,14 @@ namespace PICSCapture
         {
             bool result = false;
             UInt32 enumHandle = 0;
-            cdRelCamSettingStruct culSetting = new cdRelCamSettingStruct();
+            cdRelCamSettingStruct setting = new cdRelCamSettingStruct();
             if (CDEnumRelCamSettingReset(m_sourceHandle, ref enumHandle) == 0)
             {
-                while (CDEnumRelCamSettingNext(enumHandle, ref culSetting) == 0)
+                while (CDEnumRelCamSettingNext(enumHandle, ref setting) == 0)
                 {
-                    if (culSetting.SettingID == cdREL_SET_CONTRAST)
+                    if (setting.SettingID == cdREL_SET_CONTRAST)
                     {
-                        if ((culSetting.Access & cdATTRIB_WRITE) == 0)
+                        if ((setting.Access & cdATTRIB_WRITE) == 0)
                         {
                             break;
                         }
@@ -1335,10 +1335,10 @@ namespace PICSCapture
             uint ret = 0;
             unsafe
             {
-                byte* buf_ = (byte*)buf.ToPointer();
+                byte* bytes = (byte*)buf.ToPointer();
                 for (int i = 3; i > -1; i--)
                 {
-                    ret += (uint)(Math.Pow(256, i) * buf_[i]);
+                    ret += (uint)(Math.Pow(256, i) * bytes[i]);
                 }
             }
             return ret;

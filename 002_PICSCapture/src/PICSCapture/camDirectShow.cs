@@ -753,10 +753,10 @@ namespace PICSCapture
             AMMediaType media = new AMMediaType();
 
             // Get the output pin from the capture filter so we can query the media type
-            IPin inPin = DsFindPin.ByCategory(capFilter, PinCategory.Capture, 0);
+            IPin capturePin = DsFindPin.ByCategory(capFilter, PinCategory.Capture, 0);
 
             // Get the video properties from the pin.
-            IAMStreamConfig videoStreamConfig =inPin as IAMStreamConfig;
+            IAMStreamConfig videoStreamConfig =capturePin as IAMStreamConfig;
 
             hr = videoStreamConfig.GetFormat(out media);
 
@@ -876,7 +876,7 @@ namespace PICSCapture
             int hr;
             AMMediaType media;
 
-            // Set the media type to Video/RBG24
+            // Set the media type to Video/RGB24
             media = new AMMediaType();
             // Only RGB24 video is accepted, which matches the Format24bppRgb Bitmap built in
             // TakePicture.
@@ -981,41 +981,41 @@ namespace PICSCapture
             DsError.ThrowExceptionForHR(hr);
 
             //Get supported propety pages of the output pin
-            DsCAUUID caGUID2;
+            DsCAUUID pinGUIDs;
             IPin thePin = DsFindPin.ByDirection(m_deviceFilter, PinDirection.Output, 0);
             ISpecifyPropertyPages iSpec = thePin as ISpecifyPropertyPages;
             if (iSpec != null)
             {
-                hr = iSpec.GetPages(out caGUID2);
+                hr = iSpec.GetPages(out pinGUIDs);
                 DsError.ThrowExceptionForHR(hr);
 
                 //Add the result to the return of the other
-                if (caGUID2.cElems > 0)
+                if (pinGUIDs.cElems > 0)
                 {
                     int size = Marshal.SizeOf(typeof(Guid));
                     // Allocates room for both GUID lists and copies the filter's pages first, then
                     // the pin's; for example, 3 filter pages and 2 pin pages need 5 × 16 = 80
                     // bytes, with the pin GUIDs starting at byte 48.
-                    IntPtr ptrMSFTPridAndPayloadPropertyPage = Marshal.AllocCoTaskMem((caGUID.cElems + caGUID2.cElems) * size);
+                    IntPtr mergedPages = Marshal.AllocCoTaskMem((caGUID.cElems + pinGUIDs.cElems) * size);
                     for (int countData = 0; countData < (caGUID.cElems) * size; countData++)
-                        Marshal.WriteByte(ptrMSFTPridAndPayloadPropertyPage, countData, Marshal.ReadByte(caGUID.pElems, countData));
-                    for (int countData = 0; countData < caGUID2.cElems * size; countData++)
-                        Marshal.WriteByte(ptrMSFTPridAndPayloadPropertyPage, countData + (caGUID.cElems * size), Marshal.ReadByte(caGUID2.pElems, countData));
+                        Marshal.WriteByte(mergedPages, countData, Marshal.ReadByte(caGUID.pElems, countData));
+                    for (int countData = 0; countData < pinGUIDs.cElems * size; countData++)
+                        Marshal.WriteByte(mergedPages, countData + (caGUID.cElems * size), Marshal.ReadByte(pinGUIDs.pElems, countData));
                     
                     // Both original arrays are freed, so from here caGUID describes only the
                     // merged block.
                     Marshal.FreeCoTaskMem(caGUID.pElems);
-                    Marshal.FreeCoTaskMem(caGUID2.pElems);
+                    Marshal.FreeCoTaskMem(pinGUIDs.pElems);
 
-                    caGUID.pElems = ptrMSFTPridAndPayloadPropertyPage;
-                    caGUID.cElems = caGUID.cElems + caGUID2.cElems;
+                    caGUID.pElems = mergedPages;
+                    caGUID.cElems = caGUID.cElems + pinGUIDs.cElems;
                 }
             }
 
             //Get the IUnknown references
             Object filterUnk = m_deviceFilter;
 
-            // Create and display the OlePropertyFrame
+            // Create and display the property frame (OleCreatePropertyFrame)
             hr = OleCreatePropertyFrame(parentHandle, 0, 0, filterInfo.achName, 1, ref filterUnk,
                 caGUID.cElems, caGUID.pElems, 0, 0, IntPtr.Zero);
             // OleCreatePropertyFrame is modal, so this point is reached only after the user closes
