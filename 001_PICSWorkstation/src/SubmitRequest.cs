@@ -407,7 +407,7 @@ namespace PICSWorkstation
         private delegate void SetListViewTextCallback(int numRec, int numCol, string myText);
         private delegate void SetTextCallback(int boxNumber, string perCent);
         private delegate void SetProgressCallback(int myBar, int myBarValue, int myBarOp);
-        private delegate void SetListViewColorCallback(int numRec, int numCol, System.Drawing.Color myColor);
+        private delegate void SetListViewColorCallback(int numRec, int numOrient, System.Drawing.Color myColor);
 
 
         /// <summary>
